@@ -37,6 +37,44 @@ public static class GatewayCloudProfileSelectionStore
         WriteIndented = true
     };
 
+    /// <summary>
+    /// Reads what Save writes. A missing file selects production; an oversized, malformed, or
+    /// unknown selection throws InvalidDataException instead of falling back.
+    /// </summary>
+    public static GatewayCloudProfileDefinition Load(string selectionPath)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(selectionPath);
+
+        var fullPath = Path.GetFullPath(selectionPath);
+        if (!File.Exists(fullPath))
+        {
+            return GatewayCloudProfiles.Production;
+        }
+
+        using var stream = new FileStream(fullPath, FileMode.Open, FileAccess.Read, FileShare.Read);
+        if (stream.Length > MaxSelectionBytes)
+        {
+            throw new InvalidDataException("The selected profile file is too large.");
+        }
+
+        try
+        {
+            var document = JsonSerializer.Deserialize<GatewayCloudProfileSelection>(stream, SerializerOptions);
+            if (document is null
+                || document.SchemaVersion != GatewayCloudProfileSelection.CurrentSchemaVersion
+                || String.IsNullOrWhiteSpace(document.ProfileId))
+            {
+                throw new InvalidDataException("The selected profile file is unsupported.");
+            }
+
+            return GatewayCloudProfiles.Resolve(document.ProfileId);
+        }
+        catch (Exception exception) when (exception is JsonException or ArgumentException)
+        {
+            throw new InvalidDataException("The selected profile file is malformed.", exception);
+        }
+    }
+
     public static void Save(string selectionPath, GatewayCloudProfileDefinition profile)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(selectionPath);

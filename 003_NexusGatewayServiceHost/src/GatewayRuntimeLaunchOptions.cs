@@ -226,7 +226,7 @@ public sealed record GatewayRuntimeLaunchOptions
                 ? GatewayRuntimeLaunchMode.ValidateUpdate
                 : managedChild
                     ? GatewayRuntimeLaunchMode.ManagedChild
-                    : GatewayRuntimeLaunchMode.Visible;
+                    : GatewayRuntimeLaunchMode.LegacyService;
 
         // The update-worker capability is accepted only together with the managed-child flag. Any
         // other mode, including a plain visible start, rejects it.

@@ -10,6 +10,8 @@ namespace Nexus.Gateway.Core.RuntimeHost;
 /// </summary>
 public sealed record GatewayRuntimeReleaseManifest
 {
+   public const string ManagedAppIdentifier = "gateway";
+
    public required int SchemaVersion { get; init; }
    public required Guid ReleaseId { get; init; }
    public required string App { get; init; }

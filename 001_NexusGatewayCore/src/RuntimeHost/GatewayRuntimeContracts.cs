@@ -39,6 +39,9 @@ public enum GatewayRuntimeActivationPhase
     RolledBack,
     FailedUnchanged,
     RecoveryFailed,
+    HealthyRunning,
+    Committing,
+    RollingBack,
 }
 
 /// <summary>

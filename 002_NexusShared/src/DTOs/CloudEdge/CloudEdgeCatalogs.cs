@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Nexus.Shared.DTOs;
-using Nexus.Shared.DTOs.Store;
 
 namespace Nexus.Shared.DTOs.CloudEdge;
 

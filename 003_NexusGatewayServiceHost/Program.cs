@@ -1,0 +1,68 @@
+using Nexus.Gateway.Core;
+using Nexus.Gateway.ServiceHost;
+using Nexus.Gateway.ServiceHost.Health;
+
+GatewayRuntimeLaunchOptions launchOptions;
+try
+{
+    launchOptions = GatewayRuntimeLaunchOptions.Parse(args);
+}
+catch (ArgumentException exception)
+{
+    Console.Error.WriteLine(exception.Message);
+    return 2;
+}
+
+if (launchOptions.Mode == GatewayRuntimeLaunchMode.BootstrapDatabase)
+{
+    return await GatewayRuntimeDatabaseBootstrap.RunAsync(launchOptions, Console.Out);
+}
+
+var builder = WebApplication.CreateBuilder(launchOptions.ApplicationArgs);
+
+// The production data root and key ring default to folders beside the content root; a managed
+// child names its production data root and profile on the command line.
+var productionDataRoot = launchOptions.ProductionDataRoot
+    ?? builder.Configuration["Gateway:DataRoot"]
+    ?? Path.Combine(builder.Environment.ContentRootPath, "data");
+var keyRingRoot = builder.Configuration["Gateway:KeyRingRoot"]
+    ?? Path.Combine(builder.Environment.ContentRootPath, "keys");
+var profile = launchOptions.CloudProfileId is { } cloudProfileId
+    ? GatewayCloudProfiles.Resolve(cloudProfileId)
+    : GatewayCloudProfileSelectionStore.Load(
+        GatewayDataPaths.GetCloudProfileSelectionPath(Path.GetFullPath(productionDataRoot)));
+var profileRuntime = GatewayCloudProfileRuntime.Create(profile, productionDataRoot, keyRingRoot);
+Directory.CreateDirectory(profileRuntime.DataRoot);
+var storagePaths = new GatewayStoragePaths(profileRuntime.DataRoot);
+var tokenStore = new TokenStore(storagePaths);
+
+var storedToken = await tokenStore.LoadAsync(CancellationToken.None);
+var pairingReason = "No stored pairing.";
+var paired = storedToken is not null
+    && GatewayStoredTokenPolicy.IsCompatible(storedToken, profile, out pairingReason);
+
+builder.Services.AddSingleton(launchOptions);
+builder.Services.AddSingleton(profileRuntime);
+builder.Services.AddSingleton(storagePaths);
+builder.Services.AddSingleton(tokenStore);
+builder.Services.Configure<GatewayOptions>(builder.Configuration.GetSection("Gateway"));
+builder.Services.PostConfigure<GatewayOptions>(options =>
+{
+    options.BaseUri = profile.CloudOrigin;
+    if (paired)
+    {
+        options.AccessToken = storedToken!.Token;
+        options.ClubId = storedToken.ClubId;
+    }
+});
+
+builder.Services.AddHealthChecks()
+    .AddCheck<GatewayRuntimeProcessHealthCheck>("runtime_process");
+
+var app = builder.Build();
+app.Logger.LogInformation(
+    "Gateway starting. Profile={Profile} DataRoot={DataRoot} Paired={Paired} Reason={Reason}",
+    profile.ProfileId, profileRuntime.DataRoot, paired, pairingReason);
+app.MapHealthChecks("/health");
+await app.RunAsync();
+return 0;
