@@ -1,0 +1,35 @@
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+
+namespace Nexus.Gateway.Tests.Host;
+
+/// <summary>
+/// Starts the service host's own Program in memory on a data folder of its own.
+/// </summary>
+public sealed class GatewayHost : WebApplicationFactory<Program>
+{
+    private readonly Dictionary<string, string?> _settings;
+
+    public GatewayHost(string? dataRoot = null, Dictionary<string, string?>? settings = null)
+    {
+        DataRoot = dataRoot ?? Directory.CreateTempSubdirectory("nexus-gw-").FullName;
+        _settings = settings ?? new();
+        _settings.TryAdd("Gateway:DataRoot", Path.Combine(DataRoot, "data"));
+        _settings.TryAdd("Gateway:KeyRingRoot", Path.Combine(DataRoot, "keys"));
+    }
+
+    public string DataRoot { get; }
+
+    public string ProductionDataRoot => Path.Combine(DataRoot, "data");
+
+    protected override void ConfigureWebHost(IWebHostBuilder builder)
+    {
+        foreach (var (key, value) in _settings)
+        {
+            builder.UseSetting(key, value);
+        }
+    }
+
+    public T Get<T>() where T : notnull
+        => (T)Services.GetService(typeof(T))!;
+}
