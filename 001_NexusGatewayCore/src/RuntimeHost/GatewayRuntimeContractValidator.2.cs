@@ -10,7 +10,6 @@ public static partial class GatewayRuntimeContractValidator
     {
         Require(value.SchemaVersion == 1, "Bridge journal schema must be 1.");
         Require(value.TransactionId, nameof(value.TransactionId));
-        Require(Enum.IsDefined(value.Phase), nameof(value.Phase) + " is invalid.");
         ValidateLegacyServiceSnapshot(value.LegacyService);
         ValidatePointer(value.HostedPointer);
         if (value.ExpectedDatabaseInstanceId is { } databaseInstanceId)
@@ -39,7 +38,6 @@ public static partial class GatewayRuntimeContractValidator
     {
         Require(value.SchemaVersion == 1, "Runtime status schema must be 1.");
         Require(value.RuntimeHostApi == 1, "Runtime host API must be 1.");
-        Require(Enum.IsDefined(value.State), nameof(value.State) + " is invalid.");
         if (value.Current is not null)
         {
             ValidateReleaseIdentity(value.Current);
