@@ -1,6 +1,7 @@
 using Nexus.Gateway.Core;
 using Nexus.Gateway.ServiceHost;
 using Nexus.Gateway.ServiceHost.Health;
+using Nexus.Gateway.ServiceHost.Logging;
 
 GatewayRuntimeLaunchOptions launchOptions;
 try
@@ -41,10 +42,12 @@ var pairingReason = "No stored pairing.";
 var paired = storedToken is not null
     && GatewayStoredTokenPolicy.IsCompatible(storedToken, profile, out pairingReason);
 
+builder.Logging.AddProvider(new FileLoggerProvider(Path.Combine(profileRuntime.DataRoot, "logs", "gateway.log")));
 builder.Services.AddSingleton(launchOptions);
 builder.Services.AddSingleton(profileRuntime);
 builder.Services.AddSingleton(storagePaths);
 builder.Services.AddSingleton(tokenStore);
+builder.Services.AddSingleton<GatewayOperationFence>();
 builder.Services.Configure<GatewayOptions>(builder.Configuration.GetSection("Gateway"));
 builder.Services.PostConfigure<GatewayOptions>(options =>
 {
@@ -57,7 +60,8 @@ builder.Services.PostConfigure<GatewayOptions>(options =>
 });
 
 builder.Services.AddHealthChecks()
-    .AddCheck<GatewayRuntimeProcessHealthCheck>("runtime_process");
+    .AddCheck<GatewayRuntimeProcessHealthCheck>("runtime_process")
+    .AddCheck<GatewayFileLoggingHealthCheck>("file_logging");
 
 var app = builder.Build();
 app.Logger.LogInformation(
