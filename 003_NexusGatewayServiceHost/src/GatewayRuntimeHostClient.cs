@@ -74,7 +74,7 @@ internal sealed class GatewayRuntimeHostClient : IGatewayRuntimeHostClient
         GatewayRuntimePlanResultRequest request,
         CancellationToken cancellationToken = default)
         => SendAsync<GatewayRuntimePlanResultRequest, GatewayRuntimeActivationResult>(
-            GatewayRuntimeIpcCommand.GetPlanResult,
+            GatewayRuntimeIpcCommand.GetResult,
             request,
             _commandTimeout,
             cancellationToken);
@@ -83,7 +83,7 @@ internal sealed class GatewayRuntimeHostClient : IGatewayRuntimeHostClient
         GatewayRuntimeAckResultRequest request,
         CancellationToken cancellationToken = default)
         => SendAsync<GatewayRuntimeAckResultRequest, GatewayRuntimeActivationResult>(
-            GatewayRuntimeIpcCommand.AckPlanResult,
+            GatewayRuntimeIpcCommand.AckResult,
             request,
             _commandTimeout,
             cancellationToken);
@@ -94,11 +94,11 @@ internal sealed class GatewayRuntimeHostClient : IGatewayRuntimeHostClient
         TimeSpan timeout,
         CancellationToken cancellationToken)
     {
-        // The request is serialized without its schema version, then reparsed and cloned so the
-        // envelope's Payload outlives the disposed JsonDocument.
+        // The request is serialized compactly, then reparsed and cloned so the envelope's Payload
+        // outlives the disposed JsonDocument.
         var payloadBytes = GatewayRuntimeContractJson.SerializeToUtf8(
             request,
-            includeSchemaVersion: false);
+            writeIndented: false);
         using var payloadDocument = JsonDocument.Parse(payloadBytes);
         var requestId = Guid.NewGuid();
         var envelope = new GatewayRuntimeIpcEnvelope
