@@ -45,6 +45,7 @@ builder.Services.AddSingleton(launchOptions);
 builder.Services.AddSingleton(profileRuntime);
 builder.Services.AddSingleton(storagePaths);
 builder.Services.AddSingleton(tokenStore);
+builder.Services.AddSingleton<GatewayUpdateStore>().AddSingleton<ShellSharedPayloadManager>();
 builder.Services.Configure<GatewayOptions>(builder.Configuration.GetSection("Gateway"));
 builder.Services.PostConfigure<GatewayOptions>(options =>
 {
