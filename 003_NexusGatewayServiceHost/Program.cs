@@ -19,6 +19,11 @@ if (launchOptions.Mode == GatewayRuntimeLaunchMode.BootstrapDatabase)
     return await GatewayRuntimeDatabaseBootstrap.RunAsync(launchOptions, Console.Out);
 }
 
+if (launchOptions.Mode == GatewayRuntimeLaunchMode.ValidateUpdate)
+{
+    return await GatewayUpdatePreflight.RunAsync(launchOptions, Console.Out);
+}
+
 var builder = WebApplication.CreateBuilder(launchOptions.ApplicationArgs);
 
 // The production data root and key ring default to folders beside the content root; a managed
@@ -48,6 +53,7 @@ builder.Services.AddSingleton(profileRuntime);
 builder.Services.AddSingleton(storagePaths);
 builder.Services.AddSingleton(tokenStore);
 builder.Services.AddSingleton<GatewayOperationFence>();
+builder.Services.AddSingleton<GatewayConfigStore>();
 builder.Services.Configure<GatewayOptions>(builder.Configuration.GetSection("Gateway"));
 builder.Services.PostConfigure<GatewayOptions>(options =>
 {
@@ -61,12 +67,14 @@ builder.Services.PostConfigure<GatewayOptions>(options =>
 
 builder.Services.AddHealthChecks()
     .AddCheck<GatewayRuntimeProcessHealthCheck>("runtime_process")
-    .AddCheck<GatewayFileLoggingHealthCheck>("file_logging");
+    .AddCheck<GatewayFileLoggingHealthCheck>("file_logging")
+    .AddCheck<GatewayDbUpdateHealthCheck>("gateway_db");
 
 var app = builder.Build();
 app.Logger.LogInformation(
     "Gateway starting. Profile={Profile} DataRoot={DataRoot} Paired={Paired} Reason={Reason}",
     profile.ProfileId, profileRuntime.DataRoot, paired, pairingReason);
 app.MapHealthChecks("/health");
+await app.Services.GetRequiredService<GatewayConfigStore>().InitializeAsync(CancellationToken.None);
 await app.RunAsync();
 return 0;

@@ -100,7 +100,8 @@ internal static class CanonicalAuthorityCompatibilityAdapterV1
                 JsonSerializer.Serialize(envelope, jsonOptions),
                 compatibilityEtag,
                 "universal_realtime",
-                updatedAtUtc),
+                updatedAtUtc)
+            { WorkstationId = envelope.WorkstationId, AuthorityEpoch = identity.Epoch, PayloadHash = envelope.PayloadHash, Shell = envelope },
             envelope);
     }
 

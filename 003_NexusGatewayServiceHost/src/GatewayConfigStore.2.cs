@@ -55,7 +55,7 @@ public sealed partial class GatewayConfigStore : IShellAuthPersistence
             transaction,
             record.Mac,
             token);
-        var fenceStatus = await FenceAuthorityIdentityAsync(
+        var fenceStatus = await ExecuteAuthorityRetirementAsync(
             connection,
             transaction,
             record.Mac,

@@ -5,7 +5,7 @@ public sealed partial class GatewayConfigStore : IShellAuthPersistence
     public Task<GatewaySessionPresentationApplyResult> ApplySessionPresentationAsync(
         GatewaySessionPresentationRecord record,
         CancellationToken cancellationToken)
-        => _openReady.WriteAsync(async (connection, token) =>
+        => ExecuteMutationWithConnectionAsync("gateway-db.apply-session-presentation", async (connection, token) =>
         {
             await using var tx = connection.BeginTransaction();
 
@@ -102,7 +102,7 @@ public sealed partial class GatewayConfigStore : IShellAuthPersistence
         GatewaySessionAuthorityRecord compatibility,
         bool allowRevisionRegressionForIdentitySwitch,
         CancellationToken cancellationToken)
-        => _openReady.WriteAsync(async (connection, token) =>
+        => ExecuteMutationWithConnectionAsync("gateway-db.apply-canonical-authority", async (connection, token) =>
         {
             // The transaction starts immediate rather than deferred, so the write lock is held
             // from the first read. The stored rows cannot change between the comparisons and the
@@ -121,7 +121,7 @@ public sealed partial class GatewayConfigStore : IShellAuthPersistence
             var requestedIdentity = ReadAuthorityIdentity(canonical);
             // Identity fencing runs before any revision comparison. A conflicting identity is
             // rejected no matter how new its revision is.
-            var rejection = await FenceAuthorityIdentityAsync(
+            var rejection = await ExecuteAuthorityRetirementAsync(
                 connection,
                 tx,
                 canonical.Mac,

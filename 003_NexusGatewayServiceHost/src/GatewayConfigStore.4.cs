@@ -3,7 +3,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using Microsoft.Data.Sqlite;
-using Nexus.Shared.Core;
 
 namespace Nexus.Gateway.ServiceHost;
 
@@ -68,10 +67,10 @@ public sealed partial class GatewayConfigStore : IShellAuthPersistence
     public async Task<GatewayDbProbeResult> ProbeAsync(Guid? expectedDatabaseInstanceId = null,
         int? expectedSchemaMin = null, int? expectedSchemaMax = null, CancellationToken ct = default)
     {
-        using var guard = await quiescence.EnterAsync(ct);
+        using var guard = _operationFence.EnterCriticalOperation("gateway-db.probe");
         await using var connection = await OpenConnectionAsync(ct);
         await using var transaction = (SqliteTransaction)await connection.BeginTransactionAsync(ct);
-        GatewayDatabaseIdentity first = await LoadDatabaseIdentityAsync(connection, transaction, ct);
+        GatewayDatabaseIdentity first = await GatewayRuntimeDatabaseContinuity.ReadIdentityAsync(connection, ct, transaction);
         var diagnostics = new List<string>();
         if (expectedDatabaseInstanceId is not null && expectedDatabaseInstanceId != first.ConfigStoreInstanceId)
             diagnostics.Add("config_store_instance_mismatch");
@@ -91,7 +90,7 @@ public sealed partial class GatewayConfigStore : IShellAuthPersistence
         }
         // Reading the identity a second time in the same transaction catches any change made while
         // the integrity check ran.
-        GatewayDatabaseIdentity second = await LoadDatabaseIdentityAsync(connection, transaction, ct);
+        GatewayDatabaseIdentity second = await GatewayRuntimeDatabaseContinuity.ReadIdentityAsync(connection, ct, transaction);
         if (second != first) diagnostics.Add("identity_disturbed");
         // Compatible is reported only when the caller supplied all three expectations. Probing
         // with no expectations always yields false, even with no diagnostics.

@@ -6,9 +6,6 @@ using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
-using Nexus.Gateway.Core.Runtime;
-using Nexus.Shared.Gateway;
-using Nexus.Shared.Inventory;
 
 namespace Nexus.Gateway.ServiceHost;
 
@@ -152,13 +149,13 @@ WHERE id = 1;
                 var mac = NormalizeMac(canonical.Mac) ??
                           throw new ArgumentException("Canonical authority MAC was invalid.");
                 var existingCanonical =
-                    await GetCanonicalAuthorityInConnectionAsync(
+                    await ReadCanonicalAuthorityDecisionAsync(
                         connection,
                         tx,
                         mac,
                         token);
                 var existingCompatibility =
-                    await GetSessionAuthorityInConnectionAsync(
+                    await ReadSessionAuthorityAsync(
                         connection,
                         tx,
                         mac,

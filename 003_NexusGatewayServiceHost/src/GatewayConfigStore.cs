@@ -1,5 +1,4 @@
 using Microsoft.Data.Sqlite;
-using Nexus.Gateway.Contracts;
 using Nexus.Shared.DTOs;
 using System;
 using System.Collections.Generic;
@@ -54,12 +53,12 @@ public async Task<GatewaySessionPresentationApplyResult> TryApplySessionPresenta
                 """;
             command.Parameters.AddWithValue("$mac", record.Mac);
             command.Parameters.AddWithValue("$version", record.Version);
-            command.Parameters.AddWithValue("$payload", record.Payload);
-            command.Parameters.AddWithValue("$etag", record.Etag);
+            command.Parameters.AddWithValue("$payload", record.PayloadJson);
+            command.Parameters.AddWithValue("$etag", record.ETag);
             command.Parameters.AddWithValue("$source", record.SourceChannel);
             command.Parameters.AddWithValue("$updatedAt", writtenAt);
             var applied = Convert.ToInt64(await command.ExecuteScalarAsync(token)) == 1;
-            return new GatewaySessionPresentationApplyResult(applied);
+            return new GatewaySessionPresentationApplyResult(applied ? GatewaySessionPresentationApplyStatus.Applied : GatewaySessionPresentationApplyStatus.Stale, null, null);
         }, cancellationToken);
 
     public Task<GatewayAvailabilitySnapshot> GetAvailabilitySnapshotAsync(int workstationId, CancellationToken ct)

@@ -313,6 +313,6 @@ internal static class GatewayRuntimeDatabaseContinuity
     }
 }
 
-internal readonly record struct GatewayDatabaseIdentity(
+internal readonly partial record struct GatewayDatabaseIdentity(
     Guid DatabaseInstanceId,
     int SchemaVersion);

@@ -3,7 +3,7 @@ namespace Nexus.Gateway.ServiceHost;
 /// <summary>
 /// Value-type result; StoredRevision and StoredFingerprint are nullable, so they may be absent.
 /// </summary>
-public readonly record struct GatewayCanonicalAuthorityApplyResult(
+public readonly partial record struct GatewayCanonicalAuthorityApplyResult(
     GatewaySessionAuthorityApplyStatus Status,
     long? StoredRevision,
     string? StoredFingerprint);

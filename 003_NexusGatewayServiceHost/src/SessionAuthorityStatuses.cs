@@ -5,7 +5,8 @@ public enum GatewaySessionAuthorityApplyStatus
     Applied,
     Duplicate,
     Stale,
-    ProtocolViolation
+    ProtocolViolation,
+    Conflict
 }
 
 public enum SessionAuthorityBatchReconcileStatus

@@ -74,7 +74,7 @@ public sealed class SessionPresentationService
         var payloadJson = JsonSerializer.Serialize(envelope, JsonOptions);
         // The store decides Applied, Duplicate, Stale or ProtocolViolation from the version and
         // ETag; this service only maps and reacts to that result.
-        var applyResult = await _store.TryApplySessionPresentationAsync(
+        var applyResult = await _store.ApplySessionPresentationAsync(
             new GatewaySessionPresentationRecord(
                 normalizedMac,
                 envelope.Version,

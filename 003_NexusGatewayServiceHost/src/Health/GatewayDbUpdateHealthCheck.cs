@@ -15,7 +15,7 @@ public async Task<HealthCheckResult> CheckHealthAsync(
 HealthCheckContext context,
 CancellationToken cancellationToken = default)
 {
-var probe = await _store.ProbeRuntimeContinuityAsync(
+var probe = await _store.ProbeContinuityAsync(
 _launchOptions.ExpectedDatabaseInstanceId,
 _launchOptions.ExpectedDatabaseSchemaMin,
 _launchOptions.ExpectedDatabaseSchemaMax,
