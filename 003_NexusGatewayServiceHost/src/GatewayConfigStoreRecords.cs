@@ -82,8 +82,8 @@ public sealed class GatewayDbProbeResult
 }
 
 /// <summary>
-/// What the probe of .4.cs reads: the identity seen as the config store's, with its schema range
-/// (one stored version) and whether this build can use it.
+/// What the store's ProbeAsync reads: the identity as the config store's, its schema range (the
+/// one stored version) and whether this build's schema version is the stored one.
 /// </summary>
 internal readonly partial record struct GatewayDatabaseIdentity
 {
