@@ -55,6 +55,7 @@ builder.Services.AddSingleton(tokenStore);
 builder.Services.AddSingleton<GatewayOperationFence>();
 builder.Services.AddSingleton<GatewayUpdateStore>().AddSingleton<ShellSharedPayloadManager>();
 builder.Services.AddSingleton<GatewayConfigStore>();
+builder.Services.AddSingleton<GatewayAvatarStore>().AddSingleton<GatewayPlayerClubPreferencesCacheStore>();
 builder.Services.Configure<GatewayOptions>(builder.Configuration.GetSection("Gateway"));
 builder.Services.PostConfigure<GatewayOptions>(options =>
 {

@@ -13,7 +13,7 @@ public sealed class GatewayStoragePaths
     public string DataRoot { get; }
     public string AssetsPath => Path.Combine(DataRoot, "assets");
     public string ShellAvatarSettingsPath => Path.Combine(DataRoot, "shell-avatars.json");
-    public string PlayerClubPreferencesPath => Path.Combine(DataRoot, "player-club-preferences.json");
+    public string PlayerClubPreferencesPath => Path.Combine(DataRoot, "player-club-preferences");
 
     public string GetAssetPath(string fileName) => Path.Combine(AssetsPath, fileName);
 }
