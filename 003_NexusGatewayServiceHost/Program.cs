@@ -45,6 +45,10 @@ builder.Services.AddSingleton(launchOptions);
 builder.Services.AddSingleton(profileRuntime);
 builder.Services.AddSingleton(storagePaths);
 builder.Services.AddSingleton(tokenStore);
+builder.Services.AddSingleton<WorkstationMappingStore>();
+builder.Services.AddSingleton<ShellConnectionStore>();
+builder.Services.AddSingleton<ShellTariffPriceWarningDispatcher>();
+builder.Services.AddHttpClient<ApiClient>();
 builder.Services.Configure<GatewayOptions>(builder.Configuration.GetSection("Gateway"));
 builder.Services.PostConfigure<GatewayOptions>(options =>
 {
@@ -56,6 +60,10 @@ builder.Services.PostConfigure<GatewayOptions>(options =>
     }
 });
 
+builder.Services.AddControllers();
+builder.Services.AddSignalR();
+builder.Services.AddGatewayDeviceToken(profile, builder.Configuration["Gateway:ApiBaseUri"], LocalNexusHub.Path);
+
 builder.Services.AddHealthChecks()
     .AddCheck<GatewayRuntimeProcessHealthCheck>("runtime_process");
 
@@ -63,6 +71,10 @@ var app = builder.Build();
 app.Logger.LogInformation(
     "Gateway starting. Profile={Profile} DataRoot={DataRoot} Paired={Paired} Reason={Reason}",
     profile.ProfileId, profileRuntime.DataRoot, paired, pairingReason);
+app.UseAuthentication();
+app.UseAuthorization();
 app.MapHealthChecks("/health");
+app.MapControllers();
+app.MapHub<LocalNexusHub>(LocalNexusHub.Path);
 await app.RunAsync();
 return 0;

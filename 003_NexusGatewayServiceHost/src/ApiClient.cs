@@ -1,0 +1,85 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Microsoft.Extensions.Options;
+using Nexus.Shared.DTOs;
+
+namespace Nexus.Gateway.ServiceHost;
+
+/// <summary>
+/// The gateway's HTTP client to the cloud, at Gateway:ApiBaseUri when set, else the active
+/// profile's origin; each call carries the gateway's access token as bearer.
+/// </summary>
+public sealed class ApiClient
+{
+    private const string GatewayRoutePrefix = "api/gateway/";
+    public const string SessionPresentationBatchCapability = "session_presentation_batch_reconcile_v1";
+    private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
+
+    private readonly HttpClient _httpClient;
+    private readonly GatewayOptions _options;
+
+    public ApiClient(HttpClient httpClient, IOptions<GatewayOptions> options)
+    {
+        _httpClient = httpClient;
+        _options = options.Value;
+    }
+
+    /// <summary>
+    /// The cloud's presentation for one workstation: 304 on a matching ETag is NotModified, 204 or
+    /// 404 Empty.
+    /// </summary>
+    public async Task<SessionPresentationSyncResult> SyncSessionPresentationAsync(
+        int workstationId, string accessToken, string? etag, CancellationToken cancellationToken)
+    {
+        using var request = CreateRequest(
+            HttpMethod.Get,
+            $"{GatewayRoutePrefix}{SessionPresentationContracts.CloudSnapshotRoute}?workstationId={workstationId}",
+            accessToken);
+        if (!string.IsNullOrWhiteSpace(etag))
+            request.Headers.TryAddWithoutValidation("If-None-Match", etag.StartsWith('"') ? etag : $"\"{etag}\"");
+
+        using var response = await _httpClient.SendAsync(request, cancellationToken);
+        if (response.StatusCode == HttpStatusCode.NotModified) return SessionPresentationSyncResult.NotModified;
+        if (response.StatusCode is HttpStatusCode.NoContent or HttpStatusCode.NotFound) return SessionPresentationSyncResult.Empty;
+        response.EnsureSuccessStatusCode();
+        var snapshot = await response.Content.ReadFromJsonAsync<SessionPresentationSnapshotResponse>(JsonOptions, cancellationToken);
+        return snapshot?.Envelope is null
+            ? SessionPresentationSyncResult.Empty
+            : SessionPresentationSyncResult.FromSnapshot(snapshot);
+    }
+
+    /// <summary>
+    /// Batch reconcile of many workstations' presentations; a cloud without the route (404, 405,
+    /// 501) is Unsupported.
+    /// </summary>
+    public async Task<SessionPresentationBatchReconcileResult> ReconcileSessionPresentationsAsync(
+        SessionPresentationBatchReconcileRequest batchRequest, string accessToken, CancellationToken cancellationToken)
+    {
+        using var request = CreateRequest(
+            HttpMethod.Post,
+            GatewayRoutePrefix + SessionPresentationContracts.CloudBatchReconcileRoute,
+            accessToken);
+        request.Headers.Add(SessionPresentationBatchReconcileContract.CapabilityHeaderName, SessionPresentationBatchCapability);
+        request.Content = JsonContent.Create(batchRequest, options: JsonOptions);
+
+        using var response = await _httpClient.SendAsync(request, cancellationToken);
+        if (response.StatusCode is HttpStatusCode.NotFound or HttpStatusCode.MethodNotAllowed or HttpStatusCode.NotImplemented)
+            return SessionPresentationBatchReconcileResult.Unsupported;
+        response.EnsureSuccessStatusCode();
+        var reply = await response.Content.ReadFromJsonAsync<SessionPresentationBatchReconcileResponse>(JsonOptions, cancellationToken)
+            ?? throw new InvalidOperationException("Presentation batch reconcile response is empty.");
+        return SessionPresentationBatchReconcileResult.FromResponse(reply);
+    }
+
+    private HttpRequestMessage CreateRequest(HttpMethod method, string route, string accessToken)
+    {
+        var baseUri = string.IsNullOrWhiteSpace(_options.ApiBaseUri)
+            ? _options.BaseUri ?? throw new InvalidOperationException("No cloud base URI is configured.")
+            : new Uri(_options.ApiBaseUri);
+        var request = new HttpRequestMessage(method, new Uri(baseUri, route));
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
+        return request;
+    }
+}

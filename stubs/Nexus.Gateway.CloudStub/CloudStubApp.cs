@@ -1,0 +1,133 @@
+// STAND-IN, not the product: a plain stand-in for the gateway's cloud backend, which is not rebuilt.
+// A small web app on 127.0.0.1 (default http://127.0.0.1:5080) for runs and tests. It keeps what a
+// run posts to its /admin routes and answers the gateway's routes from that only:
+// - the two session presentation routes (snapshot per workstation, batch reconcile), and the batch
+//   answered as unsupported, or with a raw reply, when a run says so;
+// - a JWKS of its own RSA key at the path of the active profile's JwksUri, and device tokens signed
+//   with that key for a MAC and workstation a run names, with the active profile's issuer and
+//   audience (Stub:Profile, default production) or another profile's when asked.
+// Start: dotnet run --project stubs/Nexus.Gateway.CloudStub [-- --urls http://127.0.0.1:5080]
+using System.Collections.Concurrent;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Nexus.Gateway.Core;
+using Nexus.Shared.DTOs;
+using Nexus.Shared.Workstations;
+
+namespace Nexus.Gateway.CloudStub;
+
+public static class CloudStubApp
+{
+    public const string DefaultUrl = "http://127.0.0.1:5080";
+    public const string BatchCapability = "session_presentation_batch_reconcile_v1";
+    private const string ApiPrefix = "/api/gateway/";
+
+    public static async Task Main(string[] args)
+    {
+        await using var app = Create(args);
+        await app.RunAsync();
+    }
+
+    public static WebApplication Create(string[] args)
+    {
+        var builder = WebApplication.CreateBuilder(args);
+        if (string.IsNullOrEmpty(builder.Configuration["urls"])) builder.WebHost.UseUrls(DefaultUrl);
+        var profile = GatewayCloudProfiles.Resolve(builder.Configuration["Stub:Profile"]);
+        var app = builder.Build();
+
+        var key = RSA.Create(2048);
+        var kid = Convert.ToHexString(RandomNumberGenerator.GetBytes(8));
+        var presentations = new ConcurrentDictionary<int, SessionPresentationEnvelope>();
+        var batch = new BatchMode();
+
+        app.MapGet(profile.JwksUri.AbsolutePath, () =>
+        {
+            var p = key.ExportParameters(false);
+            return Results.Json(new { keys = new[] { new { kty = "RSA", use = "sig", alg = "RS256", kid, n = B64(p.Modulus!), e = B64(p.Exponent!) } } });
+        });
+
+        app.MapPost("/admin/device-tokens", (TokenRequest request) =>
+        {
+            var issuedFor = request.Profile is null ? profile : GatewayCloudProfiles.Resolve(request.Profile);
+            var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            var header = new JsonObject { ["alg"] = "RS256", ["typ"] = "JWT", ["kid"] = kid };
+            var payload = new JsonObject
+            {
+                ["iss"] = issuedFor.TokenIssuer,
+                ["aud"] = issuedFor.TokenAudience,
+                ["sub"] = request.Mac,
+                ["mac"] = request.Mac,
+                ["workstation_id"] = request.WorkstationId,
+                ["iat"] = now,
+                ["nbf"] = now,
+                ["exp"] = now + (request.LifetimeSeconds ?? 3600),
+            };
+            var signed = B64(Encoding.UTF8.GetBytes(header.ToJsonString())) + "." + B64(Encoding.UTF8.GetBytes(payload.ToJsonString()));
+            var signature = key.SignData(Encoding.ASCII.GetBytes(signed), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            return Results.Json(new { token = signed + "." + B64(signature) });
+        });
+
+        app.MapPost("/admin/session-presentations", (SessionPresentationEnvelope envelope) =>
+        {
+            presentations[envelope.WorkstationId] = envelope;
+            return Results.NoContent();
+        });
+
+        app.MapPost("/admin/batch-reconcile", (BatchMode mode) =>
+        {
+            batch.Unsupported = mode.Unsupported;
+            batch.Reply = mode.Reply;
+            return Results.NoContent();
+        });
+
+        app.MapGet(ApiPrefix + SessionPresentationContracts.CloudSnapshotRoute, (HttpRequest request, int workstationId) =>
+        {
+            if (!HasBearer(request)) return Results.Unauthorized();
+            if (!presentations.TryGetValue(workstationId, out var envelope)) return Results.NoContent();
+            if (request.Headers.IfNoneMatch.Any(value => value == $"\"{envelope.ETag}\""))
+                return Results.StatusCode(StatusCodes.Status304NotModified);
+            return Results.Json(new SessionPresentationSnapshotResponse { Envelope = envelope, GatewayServerTimeUtc = DateTime.UtcNow });
+        });
+
+        app.MapPost(ApiPrefix + SessionPresentationContracts.CloudBatchReconcileRoute, (HttpRequest request, SessionPresentationBatchReconcileRequest body) =>
+        {
+            if (!HasBearer(request)) return Results.Unauthorized();
+            if (batch.Unsupported || request.Headers[SessionPresentationBatchReconcileContract.CapabilityHeaderName] != BatchCapability)
+                return Results.NotFound();
+            if (batch.Reply is { } reply) return Results.Text(reply.GetRawText(), "application/json");
+
+            var response = new SessionPresentationBatchReconcileResponse { ServerNowUtc = DateTime.UtcNow };
+            foreach (var item in body.Items)
+            {
+                if (!presentations.TryGetValue(item.WorkstationId, out var stored))
+                    response.MissingPresentationWorkstationIds.Add(item.WorkstationId);
+                else if (WorkstationIdentity.NormalizeMac(stored.DeviceId) != WorkstationIdentity.NormalizeMac(item.DeviceId))
+                    response.DeviceMismatchWorkstationIds.Add(item.WorkstationId);
+                else if (stored.ETag == item.ETag)
+                    response.UnchangedCount++;
+                else
+                    response.ChangedEnvelopes.Add(stored);
+            }
+
+            return Results.Json(response);
+        });
+
+        return app;
+    }
+
+    private static bool HasBearer(HttpRequest request)
+        => request.Headers.Authorization.ToString() is { Length: > 7 } value && value.StartsWith("Bearer ", StringComparison.Ordinal);
+
+    private static string B64(byte[] bytes)
+        => Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+
+    public sealed record TokenRequest(string Mac, int WorkstationId, string? Profile = null, int? LifetimeSeconds = null);
+
+    public sealed class BatchMode
+    {
+        public bool Unsupported { get; set; }
+        public JsonElement? Reply { get; set; }
+    }
+}
