@@ -1,12 +1,12 @@
 // STAND-IN, not the product: a plain stand-in for the gateway's cloud backend, which is not rebuilt.
-// A small web app on 127.0.0.1 (default http://127.0.0.1:5080) for runs and tests. It keeps what a
+// A small web app on 127.0.0.1 (default http://127.0.0.1:5090) for runs and tests. It keeps what a
 // run posts to its /admin routes and answers the gateway's routes from that only:
 // - the two session presentation routes (snapshot per workstation, batch reconcile), and the batch
 //   answered as unsupported, or with a raw reply, when a run says so;
 // - a JWKS of its own RSA key at the path of the active profile's JwksUri, and device tokens signed
 //   with that key for a MAC and workstation a run names, with the active profile's issuer and
 //   audience (Stub:Profile, default production) or another profile's when asked.
-// Start: dotnet run --project stubs/Nexus.Gateway.CloudStub [-- --urls http://127.0.0.1:5080]
+// Start: dotnet run --project stubs/Nexus.Gateway.CloudStub [-- --urls http://127.0.0.1:5090]
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text;
@@ -20,7 +20,7 @@ namespace Nexus.Gateway.CloudStub;
 
 public static class CloudStubApp
 {
-    public const string DefaultUrl = "http://127.0.0.1:5080";
+    public const string DefaultUrl = "http://127.0.0.1:5090";
     public const string BatchCapability = "session_presentation_batch_reconcile_v1";
     private const string ApiPrefix = "/api/gateway/";
 
