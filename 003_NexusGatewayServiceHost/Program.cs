@@ -19,6 +19,11 @@ if (launchOptions.Mode == GatewayRuntimeLaunchMode.BootstrapDatabase)
     return await GatewayRuntimeDatabaseBootstrap.RunAsync(launchOptions, Console.Out);
 }
 
+if (launchOptions.Mode == GatewayRuntimeLaunchMode.ValidateUpdate)
+{
+    return await GatewayUpdatePreflight.RunAsync(launchOptions, Console.Out);
+}
+
 var builder = WebApplication.CreateBuilder(launchOptions.ApplicationArgs);
 
 // The production data root and key ring default to folders beside the content root; a managed
@@ -48,10 +53,19 @@ builder.Services.AddSingleton(profileRuntime);
 builder.Services.AddSingleton(storagePaths);
 builder.Services.AddSingleton(tokenStore);
 builder.Services.AddSingleton<GatewayOperationFence>();
+builder.Services.AddSingleton<GatewayConfigStore>();
 builder.Services.AddSingleton<WorkstationMappingStore>();
 builder.Services.AddSingleton<ShellConnectionStore>();
 builder.Services.AddSingleton<ShellTariffPriceWarningDispatcher>();
 builder.Services.AddHttpClient<ApiClient>();
+builder.Services.AddSingleton<IShellAuthPersistence>(services => services.GetRequiredService<GatewayConfigStore>());
+builder.Services.AddSingleton<ShellAuthStore>();
+builder.Services.AddSingleton<SessionAuthorityService>();
+builder.Services.AddSessionPresentationTransport();
+builder.Services.AddSingleton<IGatewayDeferredCloudWorkExecutor, GatewayDeferredCloudWorkExecutor>();
+builder.Services.AddSingleton<GatewayDeferredCloudWorkQueue>();
+builder.Services.AddSingleton<IGatewayDeferredCloudWorkQueue>(services => services.GetRequiredService<GatewayDeferredCloudWorkQueue>());
+builder.Services.AddHostedService(services => services.GetRequiredService<GatewayDeferredCloudWorkQueue>());
 builder.Services.Configure<GatewayOptions>(builder.Configuration.GetSection("Gateway"));
 builder.Services.PostConfigure<GatewayOptions>(options =>
 {
@@ -69,7 +83,8 @@ builder.Services.AddGatewayDeviceToken(profile, builder.Configuration["Gateway:A
 
 builder.Services.AddHealthChecks()
     .AddCheck<GatewayRuntimeProcessHealthCheck>("runtime_process")
-    .AddCheck<GatewayFileLoggingHealthCheck>("file_logging");
+    .AddCheck<GatewayFileLoggingHealthCheck>("file_logging")
+    .AddCheck<GatewayDbUpdateHealthCheck>("gateway_db");
 
 var app = builder.Build();
 app.Logger.LogInformation(
@@ -80,5 +95,6 @@ app.UseAuthorization();
 app.MapHealthChecks("/health");
 app.MapControllers();
 app.MapHub<LocalNexusHub>(LocalNexusHub.Path);
+await app.Services.GetRequiredService<GatewayConfigStore>().InitializeAsync(CancellationToken.None);
 await app.RunAsync();
 return 0;

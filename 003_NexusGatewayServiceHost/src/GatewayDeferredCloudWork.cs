@@ -42,3 +42,15 @@ internal sealed class GatewayDeferredCloudWorkQueue(
         }
     }
 }
+
+internal sealed class GatewayDeferredCloudWorkExecutor(SessionPresentationRecoveryService presentationRecovery)
+    : IGatewayDeferredCloudWorkExecutor
+{
+    public Task ExecuteAsync(GatewayDeferredCloudWorkItem item, CancellationToken cancellationToken)
+        => item.Kind switch
+        {
+            GatewayDeferredCloudWorkKind.SessionPresentationRecovery
+                => presentationRecovery.SyncConnectedShellsAsync("deferred_recovery", cancellationToken),
+            _ => throw new NotSupportedException($"No work is held for deferred kind {item.Kind}.")
+        };
+}

@@ -190,8 +190,8 @@ public sealed class SessionPresentationRecoveryService
                 envelope,
                 "batch_snapshot",
                 cancellationToken);
-            if (result.Status is SessionPresentationIngressStatus.Accepted
-                or SessionPresentationIngressStatus.AlreadyAccepted)
+            if (result.Status is SessionPresentationIngressStatus.Applied
+                or SessionPresentationIngressStatus.Duplicate)
             {
                 synchronized++;
             }

@@ -6,15 +6,6 @@ using Nexus.Shared.Workstations;
 
 namespace Nexus.Gateway.ServiceHost;
 
-public enum SessionPresentationIngressStatus
-{
-    Applied,
-    Duplicate,
-    Stale,
-    Invalid,
-    ProtocolViolation
-}
-
 public sealed record SessionPresentationLkgEntry(
     SessionPresentationEnvelope Envelope,
     long Version,
@@ -74,7 +65,7 @@ public sealed class SessionPresentationService
         var payloadJson = JsonSerializer.Serialize(envelope, JsonOptions);
         // The store decides Applied, Duplicate, Stale or ProtocolViolation from the version and
         // ETag; this service only maps and reacts to that result.
-        var applyResult = await _store.TryApplySessionPresentationAsync(
+        var applyResult = await _store.ApplySessionPresentationAsync(
             new GatewaySessionPresentationRecord(
                 normalizedMac,
                 envelope.Version,

@@ -1,0 +1,15 @@
+namespace Nexus.Gateway.ServiceHost;
+
+/// <summary>
+/// The Shells' stored authentication, kept through IShellAuthPersistence (the gateway store). No
+/// line of the gateway asks it for more than being there yet.
+/// </summary>
+public sealed class ShellAuthStore
+{
+    private readonly IShellAuthPersistence _persistence;
+
+    public ShellAuthStore(IShellAuthPersistence persistence)
+    {
+        _persistence = persistence;
+    }
+}
