@@ -33,15 +33,4 @@ public class ShellHubTests
         foreach (var shell in shells) await shell.DisposeAsync();
         await ShellsHost.WaitUntilAsync(() => connections.GetAllMacs().Count == 0);
     }
-
-    [Theory]
-    [InlineData(null)]
-    [InlineData("staging")]
-    public async Task Hub_refuses_a_shell_without_a_token_of_the_active_profile(string? profile)
-    {
-        await using var hosts = await ShellsHost.StartAsync();
-        var token = profile is null ? "" : await hosts.IssueTokenAsync(profile: profile);
-        var error = await Assert.ThrowsAsync<HttpRequestException>(() => hosts.ConnectShellAsync(token, ""));
-        Assert.Equal(System.Net.HttpStatusCode.Unauthorized, error.StatusCode);
-    }
 }

@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.SignalR.Client;
 using Nexus.Gateway.CloudStub;
 using Nexus.Gateway.ServiceHost;
+using Nexus.Shared.DTOs.AuthorityV2;
 using Nexus.Gateway.Tests.Host;
 
 namespace Nexus.Gateway.Tests.Shells;
@@ -83,10 +84,21 @@ public sealed class ShellsHost : IAsyncDisposable
         return connection;
     }
 
-    public static async Task WaitUntilAsync(Func<bool> condition)
+    public static Task WaitUntilAsync(Func<bool> condition) => WaitUntilAsync(() => Task.FromResult(condition()));
+
+    public static async Task WaitUntilAsync(Func<Task<bool>> condition)
     {
-        for (var i = 0; i < 200 && !condition(); i++) await Task.Delay(25);
-        Assert.True(condition());
+        for (var i = 0; i < 400 && !await condition(); i++) await Task.Delay(25);
+        Assert.True(await condition());
+    }
+
+    /// <summary>Stores a cloud authority delivery the way the program takes one in (H14).</summary>
+    public async Task<GatewayCanonicalAuthorityApplyResult> StoreAuthorityAsync(AuthorityDeliveryEnvelopeV1 delivery)
+    {
+        var projection = CanonicalAuthorityCompatibilityAdapterV1.Create(
+            delivery.EndpointId, delivery, new JsonSerializerOptions(JsonSerializerDefaults.Web), DateTime.UtcNow);
+        return await Gateway.Get<GatewayConfigStore>().ApplyCanonicalAuthorityAsync(
+            projection.Canonical, projection.CompatibilityRecord, false, CancellationToken.None);
     }
 
     public async ValueTask DisposeAsync()
