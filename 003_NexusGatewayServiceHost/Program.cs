@@ -53,6 +53,7 @@ builder.Services.AddSingleton(profileRuntime);
 builder.Services.AddSingleton(storagePaths);
 builder.Services.AddSingleton(tokenStore);
 builder.Services.AddSingleton<GatewayOperationFence>();
+builder.Services.AddSingleton<GatewayUpdateStore>().AddSingleton<ShellSharedPayloadManager>();
 builder.Services.AddSingleton<GatewayConfigStore>();
 builder.Services.AddSingleton<WorkstationMappingStore>();
 builder.Services.AddSingleton<ShellConnectionStore>();
