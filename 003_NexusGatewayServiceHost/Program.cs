@@ -56,6 +56,18 @@ builder.Services.AddSingleton<GatewayOperationFence>();
 builder.Services.AddSingleton<GatewayUpdateStore>().AddSingleton<ShellSharedPayloadManager>();
 builder.Services.AddSingleton<GatewayConfigStore>();
 builder.Services.AddSingleton<GatewayAvatarStore>().AddSingleton<GatewayPlayerClubPreferencesCacheStore>();
+builder.Services.AddSingleton<WorkstationMappingStore>();
+builder.Services.AddSingleton<ShellConnectionStore>();
+builder.Services.AddSingleton<ShellTariffPriceWarningDispatcher>();
+builder.Services.AddHttpClient<ApiClient>();
+builder.Services.AddSingleton<IShellAuthPersistence>(services => services.GetRequiredService<GatewayConfigStore>());
+builder.Services.AddSingleton<ShellAuthStore>();
+builder.Services.AddSingleton<SessionAuthorityService>();
+builder.Services.AddSessionPresentationTransport();
+builder.Services.AddSingleton<IGatewayDeferredCloudWorkExecutor, GatewayDeferredCloudWorkExecutor>();
+builder.Services.AddSingleton<GatewayDeferredCloudWorkQueue>();
+builder.Services.AddSingleton<IGatewayDeferredCloudWorkQueue>(services => services.GetRequiredService<GatewayDeferredCloudWorkQueue>());
+builder.Services.AddHostedService(services => services.GetRequiredService<GatewayDeferredCloudWorkQueue>());
 builder.Services.Configure<GatewayOptions>(builder.Configuration.GetSection("Gateway"));
 builder.Services.PostConfigure<GatewayOptions>(options =>
 {
@@ -67,6 +79,10 @@ builder.Services.PostConfigure<GatewayOptions>(options =>
     }
 });
 
+builder.Services.AddControllers();
+builder.Services.AddSignalR();
+builder.Services.AddGatewayDeviceToken(profile, builder.Configuration["Gateway:ApiBaseUri"], LocalNexusHub.Path);
+
 builder.Services.AddHealthChecks()
     .AddCheck<GatewayRuntimeProcessHealthCheck>("runtime_process")
     .AddCheck<GatewayFileLoggingHealthCheck>("file_logging")
@@ -76,7 +92,11 @@ var app = builder.Build();
 app.Logger.LogInformation(
     "Gateway starting. Profile={Profile} DataRoot={DataRoot} Paired={Paired} Reason={Reason}",
     profile.ProfileId, profileRuntime.DataRoot, paired, pairingReason);
+app.UseAuthentication();
+app.UseAuthorization();
 app.MapHealthChecks("/health");
+app.MapControllers();
+app.MapHub<LocalNexusHub>(LocalNexusHub.Path);
 await app.Services.GetRequiredService<GatewayConfigStore>().InitializeAsync(CancellationToken.None);
 await app.RunAsync();
 return 0;

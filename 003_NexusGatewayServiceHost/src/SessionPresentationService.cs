@@ -6,15 +6,6 @@ using Nexus.Shared.Workstations;
 
 namespace Nexus.Gateway.ServiceHost;
 
-public enum SessionPresentationIngressStatus
-{
-    Applied,
-    Duplicate,
-    Stale,
-    Invalid,
-    ProtocolViolation
-}
-
 public sealed record SessionPresentationLkgEntry(
     SessionPresentationEnvelope Envelope,
     long Version,
