@@ -68,6 +68,10 @@ builder.Services.AddSingleton<IGatewayDeferredCloudWorkExecutor, GatewayDeferred
 builder.Services.AddSingleton<GatewayDeferredCloudWorkQueue>();
 builder.Services.AddSingleton<IGatewayDeferredCloudWorkQueue>(services => services.GetRequiredService<GatewayDeferredCloudWorkQueue>());
 builder.Services.AddHostedService(services => services.GetRequiredService<GatewayDeferredCloudWorkQueue>());
+builder.Services.AddSingleton<GatewayConnectivityStateStore>();
+builder.Services.AddSingleton<GatewayClient>();
+builder.Services.AddHostedService(services => services.GetRequiredService<GatewayClient>());
+builder.Services.AddSingleton<GatewayCloudProfileSwitchService>();
 builder.Services.Configure<GatewayOptions>(builder.Configuration.GetSection("Gateway"));
 builder.Services.PostConfigure<GatewayOptions>(options =>
 {
@@ -86,7 +90,8 @@ builder.Services.AddGatewayDeviceToken(profile, builder.Configuration["Gateway:A
 builder.Services.AddHealthChecks()
     .AddCheck<GatewayRuntimeProcessHealthCheck>("runtime_process")
     .AddCheck<GatewayFileLoggingHealthCheck>("file_logging")
-    .AddCheck<GatewayDbUpdateHealthCheck>("gateway_db");
+    .AddCheck<GatewayDbUpdateHealthCheck>("gateway_db")
+    .AddCheck<GatewayCloudProgressHealthCheck>("cloud_progress");
 
 var app = builder.Build();
 app.Logger.LogInformation(

@@ -5,13 +5,16 @@
 //   answered as unsupported, or with a raw reply, when a run says so;
 // - a JWKS of its own RSA key at the path of the active profile's JwksUri, and device tokens signed
 //   with that key for a MAC and workstation a run names, with the active profile's issuer and
-//   audience (Stub:Profile, default production) or another profile's when asked.
+//   audience (Stub:Profile, default production) or another profile's when asked;
+// - the cloud hub at the profile's HubPath, which pushes a presentation a run posts to
+//   /admin/push-presentation to every connected gateway.
 // Start: dotnet run --project stubs/Nexus.Gateway.CloudStub [-- --urls http://127.0.0.1:5090]
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.SignalR;
 using Nexus.Gateway.Core;
 using Nexus.Shared.DTOs;
 using Nexus.Shared.Workstations;
@@ -35,7 +38,9 @@ public static class CloudStubApp
         var builder = WebApplication.CreateBuilder(args);
         if (string.IsNullOrEmpty(builder.Configuration["urls"])) builder.WebHost.UseUrls(DefaultUrl);
         var profile = GatewayCloudProfiles.Resolve(builder.Configuration["Stub:Profile"]);
+        builder.Services.AddSignalR();
         var app = builder.Build();
+        app.MapHub<CloudHub>(profile.HubPath);
 
         var key = RSA.Create(2048);
         var kid = Convert.ToHexString(RandomNumberGenerator.GetBytes(8));
@@ -72,6 +77,12 @@ public static class CloudStubApp
         app.MapPost("/admin/session-presentations", (SessionPresentationEnvelope envelope) =>
         {
             presentations[envelope.WorkstationId] = envelope;
+            return Results.NoContent();
+        });
+
+        app.MapPost("/admin/push-presentation", async (SessionPresentationEnvelope envelope, IHubContext<CloudHub> hub) =>
+        {
+            await hub.Clients.All.SendAsync(SessionPresentationContracts.CloudEventName, envelope);
             return Results.NoContent();
         });
 
@@ -122,6 +133,11 @@ public static class CloudStubApp
 
     private static string B64(byte[] bytes)
         => Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+
+    /// <summary>The gateway's cloud connection; it only receives pushes.</summary>
+    public sealed class CloudHub : Hub
+    {
+    }
 
     public sealed record TokenRequest(string Mac, int WorkstationId, string? Profile = null, int? LifetimeSeconds = null);
 

@@ -1,3 +1,4 @@
+using Microsoft.Extensions.Diagnostics.HealthChecks;
 using Microsoft.Extensions.Logging;
 using Nexus.Gateway.Tests.Host;
 
@@ -13,11 +14,14 @@ public class HealthTests
         Directory.CreateDirectory(Path.Combine(root, "data", "logs", "gateway.log"));
         using var host = new GatewayHost(root);
 
-        var response = await host.CreateClient().GetAsync("/health");
-        Assert.Equal("Degraded", await response.Content.ReadAsStringAsync());
+        var health = host.Get<HealthCheckService>();
+        Assert.Equal(HealthStatus.Degraded, (await health.CheckHealthAsync()).Entries["file_logging"].Status);
 
         Directory.Delete(Path.Combine(root, "data", "logs", "gateway.log"));
         host.Get<ILogger<HealthTests>>().LogWarning("written again");
-        Assert.Equal("Healthy", await (await host.CreateClient().GetAsync("/health")).Content.ReadAsStringAsync());
+        var report = await health.CheckHealthAsync();
+        Assert.Equal(HealthStatus.Healthy, report.Entries["file_logging"].Status);
+        Assert.Equal(HealthStatus.Healthy, report.Entries["runtime_process"].Status);
+        Assert.Equal(HealthStatus.Healthy, report.Entries["gateway_db"].Status);
     }
 }

@@ -8,11 +8,12 @@ namespace Nexus.Gateway.Tests.Host;
 public class HostStartTests
 {
     [Fact]
-    public async Task Health_answers_healthy_on_an_empty_data_folder()
+    public async Task Health_answers_on_an_empty_data_folder()
     {
         using var host = new GatewayHost();
         var response = await host.CreateClient().GetAsync("/health");
-        Assert.Equal("Healthy", await response.Content.ReadAsStringAsync());
+        // Unpaired, the host has no cloud heartbeat, which only degrades it.
+        Assert.Equal("Degraded", await response.Content.ReadAsStringAsync());
         Assert.Equal(host.ProductionDataRoot, host.Get<GatewayStoragePaths>().DataRoot);
     }
 
