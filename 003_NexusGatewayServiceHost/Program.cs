@@ -60,6 +60,8 @@ builder.Services.AddSingleton<WorkstationMappingStore>();
 builder.Services.AddSingleton<ShellConnectionStore>();
 builder.Services.AddSingleton<ShellTariffPriceWarningDispatcher>();
 builder.Services.AddHttpClient<ApiClient>();
+builder.Services.AddTransient<ICloudEdgePlayerActionCloudClient>(services => services.GetRequiredService<ApiClient>());
+builder.Services.AddSingleton<GatewayAssetCache>();
 builder.Services.AddSingleton<IShellAuthPersistence>(services => services.GetRequiredService<GatewayConfigStore>());
 builder.Services.AddSingleton<ShellAuthStore>();
 builder.Services.AddSingleton<SessionAuthorityService>();

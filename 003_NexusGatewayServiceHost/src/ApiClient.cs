@@ -4,6 +4,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.Extensions.Options;
 using Nexus.Shared.DTOs;
+using Nexus.Shared.DTOs.CloudEdge;
 
 namespace Nexus.Gateway.ServiceHost;
 
@@ -11,7 +12,7 @@ namespace Nexus.Gateway.ServiceHost;
 /// The gateway's HTTP client to the cloud, at Gateway:ApiBaseUri when set, else the active
 /// profile's origin; each call carries the gateway's access token as bearer.
 /// </summary>
-public sealed class ApiClient
+public sealed class ApiClient : ICloudEdgePlayerActionCloudClient
 {
     private const string GatewayRoutePrefix = "api/gateway/";
     public const string SessionPresentationBatchCapability = "session_presentation_batch_reconcile_v1";
@@ -71,6 +72,63 @@ public sealed class ApiClient
         var reply = await response.Content.ReadFromJsonAsync<SessionPresentationBatchReconcileResponse>(JsonOptions, cancellationToken)
             ?? throw new InvalidOperationException("Presentation batch reconcile response is empty.");
         return SessionPresentationBatchReconcileResult.FromResponse(reply);
+    }
+
+    /// <summary>An asset by its content hash, with the MIME type the cloud serves it as.</summary>
+    public async Task<(byte[] Content, string MimeType)> DownloadGatewayAssetAsync(
+        string hash, string accessToken, CancellationToken cancellationToken)
+    {
+        using var request = CreateRequest(HttpMethod.Get, $"{GatewayRoutePrefix}assets/{Uri.EscapeDataString(hash)}", accessToken);
+        using var response = await _httpClient.SendAsync(request, cancellationToken);
+        response.EnsureSuccessStatusCode();
+        return (await response.Content.ReadAsByteArrayAsync(cancellationToken),
+            response.Content.Headers.ContentType?.MediaType ?? "application/octet-stream");
+    }
+
+    /// <summary>
+    /// Relays a player action. Committed only for a result that IsValidFor ties to the request; a
+    /// cloud without the route is Unsupported, a cloud that is unreachable, failing or answers an
+    /// unbound result RetryableFailure, and any other refusal Rejected with the cloud's code.
+    /// </summary>
+    public async Task<CloudEdgePlayerActionCloudResult> SubmitPlayerActionAsync(
+        CloudEdgePlayerActionRequestV1 action, string accessToken, CancellationToken cancellationToken)
+    {
+        using var request = CreateRequest(HttpMethod.Post, CloudEdgePlayerActionContractV1.CloudRoute, accessToken);
+        request.Content = JsonContent.Create(action, options: JsonOptions);
+        HttpResponseMessage response;
+        try
+        {
+            response = await _httpClient.SendAsync(request, cancellationToken);
+        }
+        catch (HttpRequestException)
+        {
+            return new(CloudEdgePlayerActionCloudStatus.RetryableFailure, StatusCodes.Status503ServiceUnavailable, null, "PLAYER_ACTION_CLOUD_UNAVAILABLE");
+        }
+
+        using (response)
+        {
+            var status = (int)response.StatusCode;
+            if (response.IsSuccessStatusCode)
+            {
+                var result = await response.Content.ReadFromJsonAsync<CloudEdgePlayerActionResultV1>(JsonOptions, cancellationToken);
+                return CloudEdgePlayerActionResultV1Validator.IsValidFor(action, result)
+                    ? new(CloudEdgePlayerActionCloudStatus.Committed, status, result)
+                    : new(CloudEdgePlayerActionCloudStatus.RetryableFailure, StatusCodes.Status503ServiceUnavailable, null, "PLAYER_ACTION_RESULT_INVALID");
+            }
+
+            if (response.StatusCode is HttpStatusCode.NotFound or HttpStatusCode.MethodNotAllowed or HttpStatusCode.NotImplemented)
+                return new(CloudEdgePlayerActionCloudStatus.Unsupported, StatusCodes.Status501NotImplemented, null, "PLAYER_ACTION_UNSUPPORTED");
+            if (status >= 500 || response.StatusCode is HttpStatusCode.RequestTimeout or HttpStatusCode.TooManyRequests)
+                return new(CloudEdgePlayerActionCloudStatus.RetryableFailure, StatusCodes.Status503ServiceUnavailable, null, "PLAYER_ACTION_CLOUD_UNAVAILABLE");
+
+            var problem = await response.Content.ReadFromJsonAsync<JsonElement>(JsonOptions, cancellationToken);
+            return new(
+                CloudEdgePlayerActionCloudStatus.Rejected,
+                status,
+                null,
+                problem.TryGetProperty("code", out var code) ? code.GetString() : null,
+                CloudPlayerMessageLimits.Normalize(problem.TryGetProperty("userMessage", out var message) ? message.GetString() : null));
+        }
     }
 
     private HttpRequestMessage CreateRequest(HttpMethod method, string route, string accessToken)

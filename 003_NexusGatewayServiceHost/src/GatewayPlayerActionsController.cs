@@ -44,7 +44,7 @@ public sealed partial class GatewayPlayerActionsController : ControllerBase
         var normalized = NormalizeMac(mac);
         // An unknown MAC and one bound to a different caller both return the same 404, so a caller
         // cannot tell them apart.
-        if (!_workstations.TryGetByMac(normalized, out var binding)
+        if (!_workstations.TryGetBinding(normalized, out var binding)
             || !WorkstationBindingGuard.IsBound(binding, User))
         {
             return NotFound(new ProblemDetails
@@ -62,9 +62,9 @@ public sealed partial class GatewayPlayerActionsController : ControllerBase
             return Problem(statusCode: StatusCodes.Status400BadRequest, title: "Missing player action.");
         }
 
-        // The MAC in the body must match the bound MAC exactly, without normalization. A body MAC
-        // in a different format is refused with 403.
-        if (normalized != binding.NormalizedMac || action.WorkstationMac != binding.NormalizedMac)
+        // The workstation in the body must be the one the MAC is bound to; another is refused with
+        // 403.
+        if (normalized != binding.NormalizedMac || action.WorkstationId != binding.WorkstationId)
         {
             return StatusCode(StatusCodes.Status403Forbidden, new ProblemDetails
             {
@@ -84,33 +84,10 @@ public sealed partial class GatewayPlayerActionsController : ControllerBase
             });
         }
 
-        var vendorSessionUuid = await ResolveSessionAsync(binding.VendorAgentId, cancellationToken);
-        if (!vendorSessionUuid.HasValue)
-        {
-            return NotFound(new ProblemDetails
-            {
-                Status = StatusCodes.Status404NotFound,
-                Title = "VendorSessionNotFound",
-                Extensions = { ["code"] = "VENDOR_SESSION_NOT_FOUND" },
-            });
-        }
-
-        var isRunning = await _cloud.IsRunningAsync(vendorSessionUuid.Value, cancellationToken);
-        // A null result, meaning the state is unknown, is treated the same as not running.
-        if (isRunning != true)
-        {
-            return Conflict(new ProblemDetails
-            {
-                Status = StatusCodes.Status409Conflict,
-                Title = "VendorSessionNotRunning",
-                Extensions = { ["code"] = "VENDOR_SESSION_NOT_RUNNING" },
-            });
-        }
-
         try
         {
-            var result = await _cloud.SubmitAsync(binding.VendorAgentId, vendorSessionUuid.Value, normalized, action, cancellationToken);
-            if (!result.Succeeded)
+            var result = await _cloud.SubmitPlayerActionAsync(action, _options.AccessToken, cancellationToken);
+            if (result.Status != CloudEdgePlayerActionCloudStatus.Committed)
             {
                 var problem = BuildRejectedProblem(result);
                 // Uses the status code from the cloud result when there is one, and falls back to
@@ -118,14 +95,8 @@ public sealed partial class GatewayPlayerActionsController : ControllerBase
                 return StatusCode(problem.Status ?? StatusCodes.Status409Conflict, problem);
             }
 
-            // Echoes the caller's ActionId and always reports "accepted" once the cloud call has
-            // succeeded.
-            return Ok(new CloudEdgePlayerActionResultV1(
-                action.ActionId,
-                binding.VendorAgentId,
-                "accepted",
-                UserMessage: result.UserMessage,
-                CloudState: MapCloudState(result.CloudState)));
+            // Returns the cloud's committed result, already checked against the request.
+            return Ok(result.Commit);
         }
         catch (InvalidOperationException ex)
         {

@@ -6,6 +6,9 @@
 // - a JWKS of its own RSA key at the path of the active profile's JwksUri, and device tokens signed
 //   with that key for a MAC and workstation a run names, with the active profile's issuer and
 //   audience (Stub:Profile, default production) or another profile's when asked;
+// - gateway assets a run posts to /admin/assets (under their SHA-256, or under a hash it names);
+// - player actions, committed from the request itself, or refused as /admin/player-action-reply
+//   says (the status and problem body a run gives it);
 // - the cloud hub at the profile's HubPath, which pushes a presentation a run posts to
 //   /admin/push-presentation to every connected gateway.
 // Start: dotnet run --project stubs/Nexus.Gateway.CloudStub [-- --urls http://127.0.0.1:5090]
@@ -17,6 +20,7 @@ using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.SignalR;
 using Nexus.Gateway.Core;
 using Nexus.Shared.DTOs;
+using Nexus.Shared.DTOs.CloudEdge;
 using Nexus.Shared.Workstations;
 
 namespace Nexus.Gateway.CloudStub;
@@ -46,6 +50,8 @@ public static class CloudStubApp
         var kid = Convert.ToHexString(RandomNumberGenerator.GetBytes(8));
         var presentations = new ConcurrentDictionary<int, SessionPresentationEnvelope>();
         var batch = new BatchMode();
+        var assets = new ConcurrentDictionary<string, (byte[] Content, string MimeType)>(StringComparer.OrdinalIgnoreCase);
+        PlayerActionReply? actionReply = null;
 
         app.MapGet(profile.JwksUri.AbsolutePath, () =>
         {
@@ -84,6 +90,44 @@ public static class CloudStubApp
         {
             await hub.Clients.All.SendAsync(SessionPresentationContracts.CloudEventName, envelope);
             return Results.NoContent();
+        });
+
+        app.MapPost("/admin/assets", async (HttpRequest request, string mimeType, string? hash) =>
+        {
+            using var body = new MemoryStream();
+            await request.Body.CopyToAsync(body);
+            var content = body.ToArray();
+            hash ??= "sha256:" + Convert.ToHexStringLower(SHA256.HashData(content));
+            assets[hash] = (content, mimeType);
+            return Results.Json(new { hash });
+        });
+
+        app.MapGet(ApiPrefix + "assets/{hash}", (HttpRequest request, string hash) =>
+            !HasBearer(request) ? Results.Unauthorized()
+            : assets.TryGetValue(hash, out var asset) ? Results.Bytes(asset.Content, asset.MimeType)
+            : Results.NotFound());
+
+        app.MapPost("/admin/player-action-reply", (PlayerActionReply? reply) =>
+        {
+            actionReply = reply;
+            return Results.NoContent();
+        });
+
+        app.MapPost(CloudEdgePlayerActionContractV1.CloudRoute, (HttpRequest request, CloudEdgePlayerActionRequestV1 action) =>
+        {
+            if (!HasBearer(request)) return Results.Unauthorized();
+            if (actionReply is { } reply) return Results.Json(reply.Problem, statusCode: reply.Status);
+            return Results.Json(new CloudEdgePlayerActionResultV1
+            {
+                OperationId = action.OperationId,
+                RequestHash = action.RequestHash,
+                ActionId = action.ActionId,
+                ActionKind = action.ActionKind,
+                Outcome = PlayerActionOutcomesV1.Committed,
+                DeliveryState = "delivered",
+                SessionId = action.Subject.SessionId,
+                EntitlementId = action.Subject.EntitlementId,
+            });
         });
 
         app.MapPost("/admin/batch-reconcile", (BatchMode mode) =>
@@ -140,6 +184,8 @@ public static class CloudStubApp
     }
 
     public sealed record TokenRequest(string Mac, int WorkstationId, string? Profile = null, int? LifetimeSeconds = null);
+
+    public sealed record PlayerActionReply(int Status, JsonElement? Problem);
 
     public sealed class BatchMode
     {
