@@ -11,3 +11,9 @@ public sealed record GatewaySessionAuthoritySupportTrace;
 public sealed record SessionAuthorityTraceRevisionSummary;
 
 public sealed record GatewayOfflineLogoutIntentRecord;
+
+public sealed record GatewayShellRoutingOperationDto;
+
+public enum GatewayShellRoutingOperationStatus
+{
+}
