@@ -68,6 +68,9 @@ builder.Services.AddSingleton<IGatewayDeferredCloudWorkExecutor, GatewayDeferred
 builder.Services.AddSingleton<GatewayDeferredCloudWorkQueue>();
 builder.Services.AddSingleton<IGatewayDeferredCloudWorkQueue>(services => services.GetRequiredService<GatewayDeferredCloudWorkQueue>());
 builder.Services.AddHostedService(services => services.GetRequiredService<GatewayDeferredCloudWorkQueue>());
+builder.Services.AddSingleton<IGatewayRuntimeHostClient, GatewayRuntimeHostClient>();
+builder.Services.AddSingleton(new GatewayRuntimeUpdatePaths(profileRuntime.RuntimeUpdateRoot)).AddSingleton<GatewayRuntimeUpdateStore>();
+builder.Services.AddSingleton<IGatewayRuntimeUpdateCloudClient, GatewayRuntimeUpdateCloudClient>();
 builder.Services.Configure<GatewayOptions>(builder.Configuration.GetSection("Gateway"));
 builder.Services.PostConfigure<GatewayOptions>(options =>
 {

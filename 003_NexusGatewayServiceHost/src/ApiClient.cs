@@ -14,6 +14,7 @@ namespace Nexus.Gateway.ServiceHost;
 public sealed class ApiClient
 {
     private const string GatewayRoutePrefix = "api/gateway/";
+    private const string UpdatesRoutePrefix = GatewayRoutePrefix + "updates/";
     public const string SessionPresentationBatchCapability = "session_presentation_batch_reconcile_v1";
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
 
@@ -72,6 +73,67 @@ public sealed class ApiClient
             ?? throw new InvalidOperationException("Presentation batch reconcile response is empty.");
         return SessionPresentationBatchReconcileResult.FromResponse(reply);
     }
+
+    /// <summary>
+    /// The update plan the cloud holds for this gateway's app; none (204 or 404) is null.
+    /// </summary>
+    public async Task<GatewayUpdatePlanDto?> GetUpdatePlanAsync(
+        GatewayUpdateApp app, string accessToken, CancellationToken cancellationToken, int runtimeHostApi)
+    {
+        using var request = CreateRequest(
+            HttpMethod.Get,
+            $"{UpdatesRoutePrefix}plan?app={AppSegment(app)}&runtimeHostApi={runtimeHostApi}",
+            accessToken);
+        return await ReadJsonOrNullAsync<GatewayUpdatePlanDto>(request, cancellationToken);
+    }
+
+    /// <summary>
+    /// One published release of the app; an unknown version (204 or 404) is null.
+    /// </summary>
+    public async Task<GatewayUpdateReleaseDto?> GetUpdateReleaseAsync(
+        GatewayUpdateApp app, string version, string accessToken, CancellationToken cancellationToken)
+    {
+        using var request = CreateRequest(
+            HttpMethod.Get,
+            $"{UpdatesRoutePrefix}releases/{AppSegment(app)}/{Uri.EscapeDataString(version)}",
+            accessToken);
+        return await ReadJsonOrNullAsync<GatewayUpdateReleaseDto>(request, cancellationToken);
+    }
+
+    /// <summary>
+    /// The raw bytes of a gateway release's runtime manifest for a channel; none (204 or 404) is null.
+    /// </summary>
+    public async Task<byte[]?> GetGatewayRuntimeManifestAsync(
+        string version, GatewayUpdateChannel channel, string accessToken, CancellationToken cancellationToken)
+    {
+        using var request = CreateRequest(
+            HttpMethod.Get,
+            $"{UpdatesRoutePrefix}runtime-manifests/{Uri.EscapeDataString(version)}?channel={channel.ToString().ToLowerInvariant()}",
+            accessToken);
+        using var response = await _httpClient.SendAsync(request, cancellationToken);
+        if (response.StatusCode is HttpStatusCode.NoContent or HttpStatusCode.NotFound) return null;
+        response.EnsureSuccessStatusCode();
+        return await response.Content.ReadAsByteArrayAsync(cancellationToken);
+    }
+
+    public async Task AckUpdateAsync(GatewayUpdateAckRequest ack, string accessToken, CancellationToken cancellationToken)
+    {
+        using var request = CreateRequest(HttpMethod.Post, UpdatesRoutePrefix + "ack", accessToken);
+        request.Content = JsonContent.Create(ack, options: JsonOptions);
+        using var response = await _httpClient.SendAsync(request, cancellationToken);
+        response.EnsureSuccessStatusCode();
+    }
+
+    private async Task<T?> ReadJsonOrNullAsync<T>(HttpRequestMessage request, CancellationToken cancellationToken)
+        where T : class
+    {
+        using var response = await _httpClient.SendAsync(request, cancellationToken);
+        if (response.StatusCode is HttpStatusCode.NoContent or HttpStatusCode.NotFound) return null;
+        response.EnsureSuccessStatusCode();
+        return await response.Content.ReadFromJsonAsync<T>(JsonOptions, cancellationToken);
+    }
+
+    private static string AppSegment(GatewayUpdateApp app) => app.ToString().ToLowerInvariant();
 
     private HttpRequestMessage CreateRequest(HttpMethod method, string route, string accessToken)
     {

@@ -24,13 +24,13 @@ internal sealed class GatewayRuntimeUpdateCloudClient : IGatewayRuntimeUpdateClo
     public bool IsConfigured => !string.IsNullOrWhiteSpace(_options.AccessToken) && _options.ClubId > 0;
     public int ClubId => _options.ClubId;
 
-    public Task<GatewayUpdatePlanDto> GetPlanAsync(CancellationToken cancellationToken) =>
+    public Task<GatewayUpdatePlanDto?> GetPlanAsync(CancellationToken cancellationToken) =>
         _apiClient.GetUpdatePlanAsync(GatewayUpdateApp.Gateway, _options.AccessToken, cancellationToken, 1);
 
-    public Task<GatewayUpdateReleaseDto> GetReleaseAsync(string version, CancellationToken cancellationToken) =>
+    public Task<GatewayUpdateReleaseDto?> GetReleaseAsync(string version, CancellationToken cancellationToken) =>
         _apiClient.GetUpdateReleaseAsync(GatewayUpdateApp.Gateway, version, _options.AccessToken, cancellationToken);
 
-    public Task<byte[]> GetRuntimeManifestAsync(string version, GatewayUpdateChannel channel, CancellationToken cancellationToken) =>
+    public Task<byte[]?> GetRuntimeManifestAsync(string version, GatewayUpdateChannel channel, CancellationToken cancellationToken) =>
         _apiClient.GetGatewayRuntimeManifestAsync(version, channel, _options.AccessToken, cancellationToken);
 
     public async Task AckAsync(GatewayUpdateAckRequest request, CancellationToken cancellationToken) =>

@@ -5,7 +5,9 @@
 //   answered as unsupported, or with a raw reply, when a run says so;
 // - a JWKS of its own RSA key at the path of the active profile's JwksUri, and device tokens signed
 //   with that key for a MAC and workstation a run names, with the active profile's issuer and
-//   audience (Stub:Profile, default production) or another profile's when asked.
+//   audience (Stub:Profile, default production) or another profile's when asked;
+// - the update routes: the plan per app, a release per app and version and a runtime manifest's
+//   bytes per version and channel, as a run posts them; the acks it gets are kept and listed.
 // Start: dotnet run --project stubs/Nexus.Gateway.CloudStub [-- --urls http://127.0.0.1:5090]
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
@@ -114,7 +116,47 @@ public static class CloudStubApp
             return Results.Json(response);
         });
 
+        MapUpdates(app);
         return app;
+    }
+
+    private static void MapUpdates(WebApplication stub)
+    {
+        var plans = new ConcurrentDictionary<string, JsonElement>();
+        var releases = new ConcurrentDictionary<string, JsonElement>();
+        var manifests = new ConcurrentDictionary<string, byte[]>();
+        var acks = new ConcurrentQueue<JsonElement>();
+
+        stub.MapPost("/admin/update-plans/{app}", (string app, JsonElement plan) => { plans[app] = plan; return Results.NoContent(); });
+        stub.MapPost("/admin/update-releases/{app}/{version}", (string app, string version, JsonElement release) =>
+        {
+            releases[$"{app}/{version}"] = release;
+            return Results.NoContent();
+        });
+        stub.MapPost("/admin/runtime-manifests/{version}", async (HttpRequest request, string version, string channel) =>
+        {
+            using var body = new MemoryStream();
+            await request.Body.CopyToAsync(body);
+            manifests[$"{version}/{channel}"] = body.ToArray();
+            return Results.NoContent();
+        });
+        stub.MapGet("/admin/update-acks", () => Results.Json(acks.ToArray()));
+
+        stub.MapGet(ApiPrefix + "updates/plan", (HttpRequest request, string app) =>
+            !HasBearer(request) ? Results.Unauthorized()
+            : plans.TryGetValue(app, out var plan) ? Results.Json(plan) : Results.NoContent());
+        stub.MapGet(ApiPrefix + "updates/releases/{app}/{version}", (HttpRequest request, string app, string version) =>
+            !HasBearer(request) ? Results.Unauthorized()
+            : releases.TryGetValue($"{app}/{version}", out var release) ? Results.Json(release) : Results.NotFound());
+        stub.MapGet(ApiPrefix + "updates/runtime-manifests/{version}", (HttpRequest request, string version, string channel) =>
+            !HasBearer(request) ? Results.Unauthorized()
+            : manifests.TryGetValue($"{version}/{channel}", out var bytes) ? Results.Bytes(bytes, "application/json") : Results.NotFound());
+        stub.MapPost(ApiPrefix + "updates/ack", (HttpRequest request, JsonElement ack) =>
+        {
+            if (!HasBearer(request)) return Results.Unauthorized();
+            acks.Enqueue(ack);
+            return Results.NoContent();
+        });
     }
 
     private static bool HasBearer(HttpRequest request)

@@ -19,6 +19,9 @@ public class HostStartTests
     [Theory]
     [InlineData("runtime_launch_mode_conflict", "--validate-update", "--bootstrap-runtime-database")]
     [InlineData("release_id_missing", "--release-id")]
+    [InlineData("release_id_missing", "--runtime-host-child", "--runtime-data-root", "/tmp/nexus-gw-child",
+        "--expected-database-instance-id", "6f1c3a52-9a52-4d8e-9f34-0b8f5f3e2a11",
+        "--expected-database-schema-min", "1", "--expected-database-schema-max", "1")]
     public async Task Wrong_launch_options_print_their_code_and_exit_2(string code, params string[] args)
     {
         var (exitCode, _, error) = await RunProgramAsync(args);
@@ -54,6 +57,57 @@ public class HostStartTests
         Assert.Equal(paired ? "device-token" : string.Empty, options.AccessToken);
         Assert.Equal(paired ? 7 : 0, options.ClubId);
         Assert.Equal(new Uri(GatewayCloudProfiles.ProductionOrigin), options.BaseUri);
+    }
+
+    [Fact]
+    public async Task Managed_child_with_its_required_values_starts_the_web_host()
+    {
+        // The broker names the identity of the database the program made under the data root.
+        var root = Directory.CreateTempSubdirectory("nexus-gw-").FullName;
+        var productionDataRoot = Path.Combine(root, "data");
+        Guid instanceId;
+        using (var made = new GatewayHost(root))
+        {
+            instanceId = (await made.Get<GatewayConfigStore>().ProbeContinuityAsync(null, null, null, default)).DatabaseInstanceId!.Value;
+        }
+        var url = $"http://127.0.0.1:{FreePort()}";
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var arg in new[]
+        {
+            typeof(Program).Assembly.Location, "--runtime-host-child", "--release-id", Guid.NewGuid().ToString(),
+            "--runtime-data-root", Path.Combine(root, "runtime"), "--expected-database-instance-id", instanceId.ToString(),
+            "--expected-database-schema-min", "1", "--expected-database-schema-max", "2",
+            "--production-data-root", productionDataRoot, "--cloud-profile-id", GatewayCloudProfiles.ProductionProfileId,
+            "--urls", url, $"--Gateway:KeyRingRoot={Path.Combine(root, "keys")}",
+        })
+        {
+            start.ArgumentList.Add(arg);
+        }
+        using var process = Process.Start(start)!;
+        try
+        {
+            using var http = new HttpClient();
+            string? health = null;
+            for (var attempt = 0; attempt < 120 && health is null && !process.HasExited; attempt++)
+            {
+                try { health = await http.GetStringAsync(url + "/health"); }
+                catch (HttpRequestException) { await Task.Delay(250); }
+            }
+            Assert.Equal("Healthy", health);
+            Assert.True(File.Exists(Path.Combine(productionDataRoot, "logs", "gateway.log")));
+        }
+        finally
+        {
+            process.Kill(entireProcessTree: true);
+            await process.WaitForExitAsync();
+        }
+    }
+
+    private static int FreePort()
+    {
+        using var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        return ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
     }
 
     /// <summary>Runs the built service host as a process, as a user starts it.</summary>
