@@ -74,6 +74,9 @@ builder.Services.AddSingleton<GatewayConnectivityStateStore>();
 builder.Services.AddSingleton<GatewayClient>();
 builder.Services.AddHostedService(services => services.GetRequiredService<GatewayClient>());
 builder.Services.AddSingleton<GatewayCloudProfileSwitchService>();
+builder.Services.AddSingleton<IGatewayRuntimeHostClient, GatewayRuntimeHostClient>();
+builder.Services.AddSingleton(new GatewayRuntimeUpdatePaths(profileRuntime.RuntimeUpdateRoot)).AddSingleton<GatewayRuntimeUpdateStore>();
+builder.Services.AddSingleton<IGatewayRuntimeUpdateCloudClient, GatewayRuntimeUpdateCloudClient>();
 builder.Services.Configure<GatewayOptions>(builder.Configuration.GetSection("Gateway"));
 builder.Services.PostConfigure<GatewayOptions>(options =>
 {
