@@ -16,6 +16,9 @@ public sealed class GatewayHost : WebApplicationFactory<Program>
         _settings = settings ?? new();
         _settings.TryAdd("Gateway:DataRoot", Path.Combine(DataRoot, "data"));
         _settings.TryAdd("Gateway:KeyRingRoot", Path.Combine(DataRoot, "keys"));
+        // The cloud is never the profile's real origin in a test: a closed loopback port unless a
+        // test starts the stand-in.
+        _settings.TryAdd("Gateway:ApiBaseUri", "http://127.0.0.1:9");
     }
 
     public string DataRoot { get; }
