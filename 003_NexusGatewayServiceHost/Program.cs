@@ -65,6 +65,8 @@ builder.Services.AddSingleton<GatewayAssetCache>();
 builder.Services.AddSingleton<IShellAuthPersistence>(services => services.GetRequiredService<GatewayConfigStore>());
 builder.Services.AddSingleton<ShellAuthStore>();
 builder.Services.AddSingleton<SessionAuthorityService>();
+builder.Services.AddSingleton<SessionAuthorityRecoveryThrottle>();
+builder.Services.AddSingleton(new SessionAuthorityReconcileState(TimeProvider.System));
 builder.Services.AddSessionPresentationTransport();
 builder.Services.AddSingleton<IGatewayDeferredCloudWorkExecutor, GatewayDeferredCloudWorkExecutor>();
 builder.Services.AddSingleton<GatewayDeferredCloudWorkQueue>();

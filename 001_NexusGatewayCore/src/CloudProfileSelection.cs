@@ -25,7 +25,7 @@ public sealed class GatewayCloudProfileSelection
 public static class GatewayCloudProfileSelectionStore
 {
     /// <summary>
-    /// Nothing in Save uses this limit.
+    /// Load refuses a larger file; Save does not use this limit.
     /// </summary>
     private const int MaxSelectionBytes = 16 * 1024;
 

@@ -122,13 +122,16 @@ public sealed class ApiClient : ICloudEdgePlayerActionCloudClient
             if (status >= 500 || response.StatusCode is HttpStatusCode.RequestTimeout or HttpStatusCode.TooManyRequests)
                 return new(CloudEdgePlayerActionCloudStatus.RetryableFailure, StatusCodes.Status503ServiceUnavailable, null, "PLAYER_ACTION_CLOUD_UNAVAILABLE");
 
-            var problem = await response.Content.ReadFromJsonAsync<JsonElement>(JsonOptions, cancellationToken);
+            // A refusal may come without a problem body (for example a bare 401).
+            var body = await response.Content.ReadAsStringAsync(cancellationToken);
+            var problem = body.TrimStart().StartsWith('{') ? JsonSerializer.Deserialize<JsonElement>(body) : default;
+            string? Read(string name) => problem.ValueKind == JsonValueKind.Object && problem.TryGetProperty(name, out var value) ? value.GetString() : null;
             return new(
                 CloudEdgePlayerActionCloudStatus.Rejected,
                 status,
                 null,
-                problem.TryGetProperty("code", out var code) ? code.GetString() : null,
-                CloudPlayerMessageLimits.Normalize(problem.TryGetProperty("userMessage", out var message) ? message.GetString() : null));
+                Read("code"),
+                CloudPlayerMessageLimits.Normalize(Read("userMessage")));
         }
     }
 

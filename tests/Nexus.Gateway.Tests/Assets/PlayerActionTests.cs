@@ -50,14 +50,15 @@ public class PlayerActionTests
     [InlineData(422, HttpStatusCode.UnprocessableEntity, "TARIFF_NOT_AVAILABLE")]
     [InlineData(404, HttpStatusCode.NotImplemented, "PLAYER_ACTION_UNSUPPORTED")]
     [InlineData(502, HttpStatusCode.ServiceUnavailable, "PLAYER_ACTION_CLOUD_UNAVAILABLE")]
-    public async Task Cloud_refusals_map_to_their_codes(int cloudStatus, HttpStatusCode expected, string code)
+    [InlineData(401, HttpStatusCode.Unauthorized, "PLAYER_ACTION_REJECTED", false)]
+    public async Task Cloud_refusals_map_to_their_codes(int cloudStatus, HttpStatusCode expected, string code, bool withProblem = true)
     {
         await using var hosts = await ShellsHost.StartAsync();
         var shell = hosts.CreateShellClient(await hosts.IssueTokenAsync());
         await hosts.PostAsync("/admin/player-action-reply", new
         {
             status = cloudStatus,
-            problem = new { code = "TARIFF_NOT_AVAILABLE", userMessage = "  Tariff is closed.  " },
+            problem = withProblem ? new { code = "TARIFF_NOT_AVAILABLE", userMessage = "  Tariff is closed.  " } : null,
         });
 
         var response = await shell.PostAsJsonAsync(Route, Action());

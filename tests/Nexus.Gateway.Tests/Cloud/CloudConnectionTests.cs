@@ -1,4 +1,7 @@
+using System.Net;
 using System.Net.Http.Json;
+using System.Net.Sockets;
+using Nexus.Gateway.CloudStub;
 using Microsoft.AspNetCore.SignalR.Client;
 using Nexus.Gateway.Core;
 using Nexus.Gateway.ServiceHost;
@@ -20,7 +23,6 @@ public class CloudConnectionTests
         shell.On<SessionPresentationEnvelope>(SessionPresentationContracts.LocalEventName, updates.Add);
         var connectivity = hosts.Gateway.Get<GatewayConnectivityStateStore>();
         await ShellsHost.WaitUntilAsync(() => connectivity.HasFreshHeartbeat);
-        Assert.Equal("Healthy", await (await hosts.Gateway.CreateClient().GetAsync("/health")).Content.ReadAsStringAsync());
 
         await hosts.Admin.PostAsJsonAsync("/admin/push-presentation", Authorities.Presentation(1, clubId: 99));
         await hosts.Admin.PostAsJsonAsync("/admin/push-presentation", Authorities.Presentation(2));
@@ -33,17 +35,24 @@ public class CloudConnectionTests
     }
 
     [Fact]
-    public async Task Health_is_degraded_while_the_cloud_is_down()
+    public async Task Health_is_degraded_while_the_cloud_is_down_and_healthy_once_connected()
     {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var url = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
+        listener.Stop();
         using var host = new GatewayHost(settings: new()
         {
-            ["Gateway:ApiBaseUri"] = "http://127.0.0.1:9",
+            ["Gateway:ApiBaseUri"] = url,
             ["Gateway:AccessToken"] = "gateway-access-token",
             ["Gateway:ClubId"] = "7",
         });
-        var response = await host.CreateClient().GetAsync("/health");
-        Assert.Equal("Degraded", await response.Content.ReadAsStringAsync());
-        Assert.False(host.Get<GatewayConnectivityStateStore>().HasFreshHeartbeat);
+        var http = host.CreateClient();
+        Assert.Equal("Degraded", await (await http.GetAsync("/health")).Content.ReadAsStringAsync());
+
+        await using var stub = CloudStubApp.Create(["--urls", url]);
+        await stub.StartAsync();
+        await ShellsHost.WaitUntilAsync(async () => await (await http.GetAsync("/health")).Content.ReadAsStringAsync() == "Healthy");
     }
 
     [Fact]

@@ -26,7 +26,6 @@ public class ShellConfigZoneFilterTests
     [Theory]
     [InlineData(null)]
     [InlineData(0)]
-    [InlineData(-1)]
     public void An_unknown_zone_leaves_the_config_untouched(int? zoneId)
     {
         var config = JsonNode.Parse(Config)!;

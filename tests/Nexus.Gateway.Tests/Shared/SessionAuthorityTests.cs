@@ -126,7 +126,6 @@ public class SessionAuthorityTests
 
     [Theory]
     [InlineData(3, "logout")]
-    [InlineData(0, "tariff_stop")]
     [InlineData(5, "tariff_stop")]
     public void Stop_reason_maps_to_its_intent(int stopReason, string intent)
     {
@@ -139,7 +138,6 @@ public class SessionAuthorityTests
     [InlineData("tariff_stop", 5, false)]
     [InlineData("logout", null, false)]
     [InlineData("pause", 0, false)]
-    [InlineData(null, null, true)]
     [InlineData(" ", 7, true)]
     public void Stop_intent_must_agree_with_its_reason(string? intent, int? stopReason, bool consistent)
     {

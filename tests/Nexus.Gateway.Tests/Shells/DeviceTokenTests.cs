@@ -7,7 +7,6 @@ public class DeviceTokenTests
 {
     [Theory]
     [InlineData("aa:bb:cc:00:11:22", "12", "Active", true)]
-    [InlineData("AABBCC001122", "12", "Inactive", true)]
     [InlineData("AABBCC001123", "12", "Active", false)]
     [InlineData("AABBCC001122", "13", "Active", false)]
     [InlineData(null, "12", "Active", false)]

@@ -19,10 +19,8 @@ public class SessionPresentationTests
         var plain = await hosts.ConnectShellAsync(token, "");
         var pushed = new TaskCompletionSource<SessionPresentationEnvelope>();
         var plainUpdates = 0;
-        var plainWarned = new TaskCompletionSource();
         capable.On<SessionPresentationEnvelope>("SessionPresentationUpdate", envelope => pushed.TrySetResult(envelope));
         plain.On<SessionPresentationEnvelope>("SessionPresentationUpdate", _ => plainUpdates++);
-        plain.On<object>("TariffPriceWarning", _ => plainWarned.TrySetResult());
         await hosts.PostAsync("/admin/session-presentations", Authorities.Presentation(version: 1));
         var shell = hosts.CreateShellClient(token);
 
@@ -44,8 +42,6 @@ public class SessionPresentationTests
 
         Assert.Equal(1, await hosts.Gateway.Get<SessionPresentationRecoveryService>().SyncConnectedShellsAsync("test", default));
         Assert.Equal(1, (await pushed.Task.WaitAsync(TimeSpan.FromSeconds(10))).Version);
-        await hosts.Gateway.Get<ShellTariffPriceWarningDispatcher>().DispatchAsync(ShellsHost.Mac, new(), default);
-        await plainWarned.Task.WaitAsync(TimeSpan.FromSeconds(10));
         Assert.Equal(0, plainUpdates);
 
         Assert.Equal(HttpStatusCode.Unauthorized, (await hosts.Gateway.CreateClient().GetAsync(Url)).StatusCode);

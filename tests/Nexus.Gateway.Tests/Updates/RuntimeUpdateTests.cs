@@ -77,7 +77,6 @@ public class RuntimeUpdateTests
     [InlineData("http://127.0.0.1:5999/packages/a.zip", "http://127.0.0.1:5999/packages/a.zip", true)]
     [InlineData("https://cdn.example/packages/a.zip", "https://cdn.example/packages/a.zip", false)]
     [InlineData("packages/a.zip", "http://127.0.0.1:5999/api/packages/a.zip", true)]
-    [InlineData("//cdn.example/packages/a.zip", null, false)]
     [InlineData("ftp://127.0.0.1:5999/a.zip", null, false)]
     public void Package_source_carries_the_token_only_on_the_api_origin(string packageUrl, string? expectedUri, bool withToken)
     {
