@@ -266,6 +266,15 @@ public sealed partial class GatewayConfigStore : IShellAuthPersistence
             reader.GetString(6), reader.GetString(7), reader.GetString(8), ParseUtc(reader.GetString(9)));
     }
 
+    /// <summary>The session authority row stored for the MAC, or null when there is none.</summary>
+    public Task<GatewaySessionAuthorityRecord?> GetSessionAuthorityAsync(string mac, CancellationToken cancellationToken)
+        => ExecuteWithConnectionAsync(async (connection, token) =>
+        {
+            if (NormalizeMac(mac) is not { } normalized) return null;
+            await using var transaction = connection.BeginTransaction(deferred: true);
+            return await ReadSessionAuthorityAsync(connection, transaction, normalized, token);
+        }, cancellationToken);
+
     private static async Task<GatewaySessionAuthorityRecord?> ReadSessionAuthorityAsync(
         SqliteConnection connection, SqliteTransaction transaction, string mac, CancellationToken token)
     {
