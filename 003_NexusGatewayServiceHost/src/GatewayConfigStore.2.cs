@@ -55,7 +55,7 @@ public sealed partial class GatewayConfigStore : IShellAuthPersistence
             transaction,
             record.Mac,
             token);
-        var fenceStatus = await ExecuteAuthorityRetirementAsync(
+        var fenceStatus = await FenceAuthorityIdentityAsync(
             connection,
             transaction,
             record.Mac,

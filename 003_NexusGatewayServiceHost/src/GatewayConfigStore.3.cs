@@ -121,7 +121,7 @@ public sealed partial class GatewayConfigStore : IShellAuthPersistence
             var requestedIdentity = ReadAuthorityIdentity(canonical);
             // Identity fencing runs before any revision comparison. A conflicting identity is
             // rejected no matter how new its revision is.
-            var rejection = await ExecuteAuthorityRetirementAsync(
+            var rejection = await FenceAuthorityIdentityAsync(
                 connection,
                 tx,
                 canonical.Mac,

@@ -9,6 +9,23 @@ namespace Nexus.Gateway.ServiceHost;
 public sealed partial class GatewayConfigStore : IShellAuthPersistence
 {
     /// <summary>
+    /// Fences the incoming identity against the stored ones before any revision comparison.
+    /// Returns null when the authority may proceed, otherwise the status that rejects it.
+    /// </summary>
+    private static Task<GatewaySessionAuthorityApplyStatus?> FenceAuthorityIdentityAsync(
+        SqliteConnection connection, SqliteTransaction transaction, string mac,
+        AuthorityIdentity? incoming, AuthorityIdentity? compatibility, AuthorityIdentity? canonical,
+        CancellationToken token)
+    {
+        // A delivery of the identity already stored retires nothing and goes on to the revision
+        // comparison; only the retired-identity check applies to it. On a switch, the stored
+        // identities that differ from the incoming one are retired.
+        var switched = (compatibility ?? incoming) != incoming || (canonical ?? incoming) != incoming;
+        return ExecuteAuthorityRetirementAsync(connection, transaction, mac, incoming,
+            compatibility == incoming ? null : compatibility, switched ? canonical : null, token);
+    }
+
+    /// <summary>
     /// Returns null when the authority may proceed, otherwise the status that rejects it.
     /// </summary>
     private static async Task<GatewaySessionAuthorityApplyStatus?> ExecuteAuthorityRetirementAsync(

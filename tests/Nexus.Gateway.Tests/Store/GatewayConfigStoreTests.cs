@@ -68,12 +68,15 @@ public class GatewayConfigStoreTests(StoreHostFixture fixture) : IClassFixture<S
         Assert.Equal((GatewaySessionAuthorityApplyStatus.Duplicate, 2L), (duplicate.Status, duplicate.StoredRevision!.Value));
         Assert.Equal(GatewaySessionAuthorityApplyStatus.Conflict, (await Store(Delivery(mac, epoch, 2))).Status);
         Assert.Equal(GatewaySessionAuthorityApplyStatus.Stale, (await Store(Delivery(mac, epoch, 1))).Status);
+        // One identity goes on taking newer revisions, and the runtime reads the newest.
         Assert.Equal(GatewaySessionAuthorityApplyStatus.Applied, (await Store(Delivery(mac, epoch, 3))).Status);
+        Assert.Equal(GatewaySessionAuthorityApplyStatus.Applied, (await Store(Delivery(mac, epoch, 4))).Status);
+        Assert.Equal(4, (await fixture.Host.Get<SessionAuthorityService>().GetForRuntimeAsync(mac, default))!.Envelope.Revision);
         // What one path stored, the other reads.
         var third = await (save
             ? _store.ApplyCanonicalAuthorityAsync(second.Canonical, second.CompatibilityRecord, false, default)
             : _store.SaveCanonicalAuthorityAsync(second.Canonical, second.CompatibilityRecord, false, default));
-        Assert.Equal((GatewaySessionAuthorityApplyStatus.Stale, 3L), (third.Status, third.StoredRevision!.Value));
+        Assert.Equal((GatewaySessionAuthorityApplyStatus.Stale, 4L), (third.Status, third.StoredRevision!.Value));
     }
 
     [Fact]
