@@ -1,6 +1,7 @@
 namespace Nexus.Gateway.ServiceHost;
 
-// Types that first-commit records and interfaces take as parameters but whose members no line reads.
+// The parts of the session authority support evidence, the offline logout intent that
+// OfflineLogoutCloudClient sends, and the Shell routing operation that the retry store keeps.
 
 public sealed record SessionAuthorityDeliverySnapshot;
 

@@ -1,8 +1,7 @@
 namespace Nexus.Gateway.ServiceHost;
 
 /// <summary>
-/// The Shells' stored authentication, kept through IShellAuthPersistence (the gateway store). No
-/// line of the gateway asks it for more than being there yet.
+/// The Shells' stored authentication, kept through IShellAuthPersistence (the gateway store).
 /// </summary>
 public sealed class ShellAuthStore
 {

@@ -24,8 +24,8 @@ public static class GatewayRuntimePayloadManifestFingerprint
         hash.AppendData(FormatPrefix);
         // Case-insensitive order first, then ordinal to break ties between paths differing only in
         // case, so any input order gives the same hash.
-        foreach (var file in files.OrderBy(value => value.Path, StringComparer.OrdinalIgnoreCase)
-                     .ThenBy(value => value.Path, StringComparer.Ordinal))
+        foreach (var file in files.OrderBy(value => value?.Path, StringComparer.OrdinalIgnoreCase)
+                     .ThenBy(value => value?.Path, StringComparer.Ordinal))
         {
             ArgumentNullException.ThrowIfNull(file);
             Append(hash, file.Path);

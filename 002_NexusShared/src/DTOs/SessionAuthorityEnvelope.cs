@@ -34,7 +34,7 @@ public sealed class SessionAuthorityEnvelope
 }
 
 /// <summary>
-/// Carried by a stop-session request; it holds no members yet.
+/// Carried by a stop-session request.
 /// </summary>
 [MessagePackObject]
 public sealed class ShellTariffStopFence

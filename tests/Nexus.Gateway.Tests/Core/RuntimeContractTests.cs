@@ -179,5 +179,6 @@ public class RuntimeContractTests
         Assert.Equal(expected, GatewayRuntimePayloadManifestFingerprint.Compute(files));
         Assert.Equal(expected, GatewayRuntimePayloadManifestFingerprint.Compute(files.Reverse()));
         Assert.NotEqual(expected, GatewayRuntimePayloadManifestFingerprint.Compute([File("b/x.dll", 1201, 'b'), files[1], files[2]]));
+        Assert.Throws<ArgumentNullException>(() => GatewayRuntimePayloadManifestFingerprint.Compute([files[0], null!]));
     }
 }

@@ -92,7 +92,7 @@ public sealed class ShellsHost : IAsyncDisposable
         Assert.True(await condition());
     }
 
-    /// <summary>Stores a cloud authority delivery the way the program takes one in (H14).</summary>
+    /// <summary>Stores a cloud authority delivery the way the program takes one in.</summary>
     public async Task<GatewayCanonicalAuthorityApplyResult> StoreAuthorityAsync(AuthorityDeliveryEnvelopeV1 delivery)
     {
         var projection = CanonicalAuthorityCompatibilityAdapterV1.Create(

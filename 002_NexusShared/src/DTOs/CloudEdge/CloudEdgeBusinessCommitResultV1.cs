@@ -47,7 +47,3 @@ public sealed class AchievementRewardCommitV1
     public bool AlreadyApplied { get; set; }
     public DateTime AppliedAtUtc { get; set; }
 }
-
-public sealed class StoreCatalogCategoryV1
-{
-}

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Nexus.Shared.DTOs;
+using Nexus.Shared.DTOs.Store;
 
 namespace Nexus.Shared.DTOs.CloudEdge;
 

@@ -1,0 +1,5 @@
+namespace Nexus.Shared.DTOs.Store;
+
+public sealed class StoreCatalogCategoryV1
+{
+}
