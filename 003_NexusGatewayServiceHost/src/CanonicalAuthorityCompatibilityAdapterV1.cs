@@ -63,7 +63,7 @@ internal static class CanonicalAuthorityCompatibilityAdapterV1
         {
             errors.Add("compatibility_envelope_missing");
         }
-        else
+        else if (identity is not null)
         {
             // Timing is normalized before the hash is recomputed, so the stored PayloadHash and
             // the etag reflect the normalized envelope rather than the incoming one.

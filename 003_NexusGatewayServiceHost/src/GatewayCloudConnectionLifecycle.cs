@@ -301,8 +301,9 @@ internal sealed class GatewayCloudConnectionLifecycle : IAsyncDisposable
         _start = null;
         _connection = null;
         _unconnectedSince = null;
-        _generation?.Dispose();
-        _generation = null;
+        var generation = _generation;
+        lock (_operationsSync) _generation = null;
+        generation?.Dispose();
         _progress?.Invoke("retirement_completed");
     }
 
@@ -315,7 +316,9 @@ internal sealed class GatewayCloudConnectionLifecycle : IAsyncDisposable
             BeginRetirement();
             // Disposal waits without a drain budget for all admitted work.
             if (_retirement is not null) await _retirement;
-            _generation?.Dispose();
+            var generation = _generation;
+            lock (_operationsSync) _generation = null;
+            generation?.Dispose();
         }
         finally
         {

@@ -144,8 +144,8 @@ WHERE id = 1;
             async (connection, token) =>
             {
                 await using var tx = connection.BeginTransaction();
-                // Both the lookups and the canonical upsert use the normalized MAC. A MAC that
-                // fails normalization throws inside the mutation, before anything is read.
+                // The lookups and both upserts use the normalized MAC. A MAC that fails
+                // normalization throws inside the mutation, before anything is read.
                 var mac = NormalizeMac(canonical.Mac) ??
                           throw new ArgumentException("Canonical authority MAC was invalid.");
                 var existingCanonical =
@@ -252,7 +252,7 @@ ON CONFLICT(mac) DO UPDATE SET
     source_channel = excluded.source_channel,
     updated_at_utc = excluded.updated_at_utc;
 """;
-                sessionUpdate.Parameters.AddWithValue("$mac", compatibility.Mac);
+                sessionUpdate.Parameters.AddWithValue("$mac", mac);
                 sessionUpdate.Parameters.AddWithValue(
                     "$workstationId", compatibility.WorkstationId);
                 sessionUpdate.Parameters.AddWithValue(

@@ -516,6 +516,7 @@ public sealed class ShellSharedPayloadManager
             version,
             out var existingDescriptor,
             out var existingDescriptorFailure);
+        var missingRequiredFile = false;
         if (existingDescriptor is not null)
         {
             // An already-published release is re-attested first. Only a missing release directory
@@ -530,6 +531,7 @@ public sealed class ShellSharedPayloadManager
             }
             catch (FileNotFoundException)
             {
+                missingRequiredFile = true;
             }
         }
         else if (!string.Equals(
@@ -626,6 +628,12 @@ public sealed class ShellSharedPayloadManager
             }
 
             var releaseDirectory = Path.Combine(payloadRoot, candidateDescriptor.Path);
+            // A published directory that lacks a required file is moved into the work root, which
+            // is removed below, so the verified copy takes its place.
+            if (missingRequiredFile)
+            {
+                Directory.Move(releaseDirectory, Path.Combine(releaseWorkRoot, "damaged"));
+            }
             // The directory can exist without a descriptor after an interrupted stage. It is
             // validated against the descriptor if there is one, otherwise against the candidate,
             // and the fresh copy in the work root is discarded. A directory that fails validation

@@ -239,12 +239,14 @@ public static partial class GatewayRuntimeContractValidator
             Require(value.HealthEvidence.DatabaseSchemaVersion >= value.ExpectedDatabaseSchemaMin
                     && value.HealthEvidence.DatabaseSchemaVersion <= value.ExpectedDatabaseSchemaMax,
                 "Health evidence does not match the expected database schema.");
-            // In these phases health is reported for the release in Current; earlier phases report
-            // the candidate.
+            // In these phases health is reported for the release in Current, which a rollback
+            // restores; the other phases, a commit among them, report the candidate.
             var releaseId = value.Phase is GatewayRuntimeActivationPhase.HealthyRunning
                 or GatewayRuntimeActivationPhase.Committing
-                or GatewayRuntimeActivationPhase.Committed
                 or GatewayRuntimeActivationPhase.RollingBack
+                or GatewayRuntimeActivationPhase.PreviousStarting
+                or GatewayRuntimeActivationPhase.RollbackProbation
+                or GatewayRuntimeActivationPhase.RolledBack
                 ? value.Current.ReleaseId
                 : value.Candidate.ReleaseId;
             Require(value.HealthEvidence.ReleaseId == releaseId,

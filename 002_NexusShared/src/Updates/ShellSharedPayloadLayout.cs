@@ -243,7 +243,7 @@ public static class ShellSharedPayloadLayout
         }
         pointer = new ShellPayloadPointer
         {
-            SchemaVersion = Math.Max(CurrentRoutingSchemaVersion, workstationOverride.SchemaVersion),
+            SchemaVersion = workstationOverride.SchemaVersion,
             Generation = workstationOverride.Generation,
             OperationId = workstationOverride.OperationId,
             ReleaseId = workstationOverride.ReleaseId,

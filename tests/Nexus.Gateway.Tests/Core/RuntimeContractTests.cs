@@ -148,6 +148,34 @@ public class RuntimeContractTests
         Assert.True(error is null or GatewayRuntimeContractException);
     }
 
+    [Theory]
+    [InlineData(GatewayRuntimeActivationPhase.Committed, false, true)]
+    [InlineData(GatewayRuntimeActivationPhase.Committed, true, false)]
+    [InlineData(GatewayRuntimeActivationPhase.RolledBack, true, true)]
+    [InlineData(GatewayRuntimeActivationPhase.RolledBack, false, false)]
+    public void Activation_journal_health_comes_from_the_release_its_phase_runs(GatewayRuntimeActivationPhase phase, bool fromCurrent, bool valid)
+    {
+        var at = new DateTimeOffset(2026, 1, 1, 10, 0, 0, TimeSpan.Zero);
+        var candidateId = Guid.NewGuid();
+        var candidate = (Manifest() with { ReleaseId = candidateId, DirectoryName = "1.2.3." + candidateId.ToString("N") }).ToIdentity();
+        var database = Guid.NewGuid();
+        var journal = new GatewayRuntimeActivationJournal
+        {
+            SchemaVersion = 1, RuntimeHostApi = 1, TransactionId = Guid.NewGuid(), PlanId = Guid.NewGuid(), Attempt = 1,
+            RollbackAttempt = 0, Phase = phase, Current = Manifest().ToIdentity(), Candidate = candidate,
+            ExpectedDatabaseInstanceId = database, ExpectedDatabaseSchemaMin = 1, ExpectedDatabaseSchemaMax = 1,
+            PointerGeneration = 1, AccumulatedHealthyMilliseconds = 0, ChildProcessId = 42, ChildProcessStartedAtUtc = at,
+            StartedAtUtc = at, PhaseUpdatedAtUtc = at, RollbackPerformed = phase == GatewayRuntimeActivationPhase.RolledBack,
+            HealthEvidence = new()
+            {
+                ReleaseId = fromCurrent ? ReleaseId : candidateId, ProcessId = 42, ProcessStartedAtUtc = at, ProcessLive = true,
+                ControlReady = true, UpdateReady = true, DatabaseInstanceId = database, DatabaseSchemaVersion = 1, ObservedAtUtc = at,
+            },
+        };
+
+        Assert.Equal(valid, Record.Exception(() => GatewayRuntimeContractValidator.Validate(journal)) is null);
+    }
+
     [Fact]
     public void Atomic_json_file_writes_replaces_and_reads_back_a_validated_pointer()
     {

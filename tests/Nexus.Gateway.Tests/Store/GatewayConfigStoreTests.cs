@@ -98,6 +98,17 @@ public class GatewayConfigStoreTests(StoreHostFixture fixture) : IClassFixture<S
             projection.Canonical, projection.CompatibilityRecord with { Revision = 3 }, false, default));
     }
 
+    [Fact]
+    public async Task Save_keys_the_session_row_on_the_normalized_mac()
+    {
+        var mac = NewMac();
+        var raw = string.Join(':', mac.ToLowerInvariant().Chunk(2).Select(pair => new string(pair)));
+        var projection = Delivery(mac, Guid.NewGuid(), 2);
+        await _store.SaveCanonicalAuthorityAsync(projection.Canonical with { Mac = raw }, projection.CompatibilityRecord with { Mac = raw }, false, default);
+
+        Assert.Equal(2, (await _store.GetSessionAuthorityAsync(mac, default))?.Revision);
+    }
+
     [Theory]
     [InlineData(false, GatewaySessionAuthorityApplyStatus.Stale, GatewaySessionAuthorityApplyStatus.Stale)]
     [InlineData(true, GatewaySessionAuthorityApplyStatus.Applied, GatewaySessionAuthorityApplyStatus.Duplicate)]

@@ -48,7 +48,7 @@ public static class CloudEdgePlayerActionRequestV1Validator
         return kind switch
         {
             "tariff.start" => subject.TariffId is > 0
-                && subject.TariffRevisionId != Guid.Empty
+                && subject.TariffRevisionId is { } revisionId && revisionId != Guid.Empty
                 && subject.EntitlementId is null && subject.SessionId is null,
             "tariff.purchase" => subject.TariffId is > 0 && subject.TariffRevisionId is { } revisionId
                 && revisionId != Guid.Empty && subject.EntitlementId is null && subject.SessionId is null,

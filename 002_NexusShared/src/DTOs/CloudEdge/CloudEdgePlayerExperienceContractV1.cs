@@ -561,10 +561,10 @@ public static class StoreCatalogProductRevisionV1
     public static string Compute(StoreCatalogProductV1 product)
     {
         ArgumentNullException.ThrowIfNull(product);
-        // The sort key uses the raw Type, while the hashed Type is trimmed and lower-cased. Values
-        // that differ only in case or padding can therefore sort differently.
+        // The sort key uses the hashed Type, trimmed and lower-cased, so values that differ only in
+        // case or padding sort alike.
         var components = product.Components
-            .OrderBy(component => component.Type, StringComparer.Ordinal)
+            .OrderBy(component => component.Type?.Trim().ToLowerInvariant() ?? string.Empty, StringComparer.Ordinal)
             .ThenBy(component => component.ProductId)
             .ThenBy(component => component.TariffId)
             .ThenBy(component => component.Quantity)
