@@ -71,7 +71,7 @@ public static class GatewayStoredTokenPolicy
             return false;
         }
 
-        if (token.SchemaVersion != 2)
+        if (token.SchemaVersion != StoredToken.CurrentSchemaVersion)
         {
             reason = "Stored pairing schema is unsupported.";
             return false;

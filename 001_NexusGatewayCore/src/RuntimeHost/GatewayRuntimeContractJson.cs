@@ -29,19 +29,13 @@ internal sealed class StrictUtcDateTimeOffsetJsonConverter : JsonConverter<DateT
 /// Deterministic and bounded JSON encoding for persistent runtime-host IPC.
 /// </summary>
 public static class GatewayRuntimeContractJson {
-    private const int GatewayRuntimeIpcDefaultMaxBodyBytes = 4 * 1024 * 1024;
-    /// <summary>
-    /// The IPC cap of 256 KiB is tighter than the 4 MiB general cap, so IPC bodies are checked
-    /// against both.
-    /// </summary>
-    private const int GatewayRuntimeIpcMaxBodyBytes = 256 * 1024;
     private const int GatewayRuntimeMaxJsonDepth = 32;
 
     /// <summary>
     /// Compact options double as the non-indented serializer settings used for IPC bodies.
     /// </summary>
-    private static readonly JsonSerializerOptions DeserializeOptions = CreateOptions(false);
-    private static readonly JsonSerializerOptions SerializeOptions = CreateOptions(true);
+    private static readonly JsonSerializerOptions CompactOptions = CreateOptions(false);
+    private static readonly JsonSerializerOptions IndentedOptions = CreateOptions(true);
 
     /// <summary>
     /// Serializes a contract value to one validated UTF-8 JSON body.
@@ -50,8 +44,8 @@ public static class GatewayRuntimeContractJson {
         // Validation runs before serializing so an invalid contract is never emitted, even to a
         // caller that discards the bytes.
         GatewayRuntimeContractValidator.Validate(value);
-        var bytes = JsonSerializer.SerializeToUtf8Bytes(value, writeIndented ? SerializeOptions : DeserializeOptions);
-        CheckBounded(bytes.Length, GatewayRuntimeIpcDefaultMaxBodyBytes);
+        var bytes = JsonSerializer.SerializeToUtf8Bytes(value, writeIndented ? IndentedOptions : CompactOptions);
+        CheckBounded(bytes.Length, GatewayRuntimeContractVersions.MaxContractBytes);
         return bytes;
     }
 
@@ -61,8 +55,8 @@ public static class GatewayRuntimeContractJson {
     public static T Deserialize<T>(ReadOnlySpan<byte> utf8Json, int? maxBytes = null) {
         // The length check precedes parsing so oversized input is rejected without being
         // deserialized; an empty body also fails here.
-        CheckBounded(utf8Json.Length, maxBytes ?? GatewayRuntimeIpcDefaultMaxBodyBytes);
-        var value = JsonSerializer.Deserialize<T>(utf8Json, DeserializeOptions);
+        CheckBounded(utf8Json.Length, maxBytes ?? GatewayRuntimeContractVersions.MaxContractBytes);
+        var value = JsonSerializer.Deserialize<T>(utf8Json, CompactOptions);
         // A JSON "null" literal deserializes to null and is rejected rather than passed to the
         // validator.
         if (value is null) throw new GatewayRuntimeContractException("The contract body is null.");
@@ -74,21 +68,23 @@ public static class GatewayRuntimeContractJson {
     /// Deserializes one contract value from a persistent-IPC body using the explicit control-plane size cap.
     /// </summary>
     public static T DeserializeIpc<T>(ReadOnlySpan<byte> utf8Json) =>
-        Deserialize<T>(utf8Json, GatewayRuntimeIpcMaxBodyBytes);
+        Deserialize<T>(utf8Json, GatewayRuntimeContractVersions.MaxIpcEnvelopeBytes);
 
     /// <summary>
     /// Serializes one validated value to a bounded persistent-IPC JSON body.
     /// </summary>
     public static byte[] SerializeIpcToUtf8<T>(T value) {
         var bytes = SerializeToUtf8(value, writeIndented: false);
-        CheckBounded(bytes.Length, GatewayRuntimeIpcMaxBodyBytes);
+        // The IPC cap of 256 KiB is tighter than the 4 MiB general cap, so IPC bodies are checked
+        // against both.
+        CheckBounded(bytes.Length, GatewayRuntimeContractVersions.MaxIpcEnvelopeBytes);
         return bytes;
     }
 
     private static JsonSerializerOptions CreateOptions(bool writeIndented) {
         // Web defaults give camelCase names; unknown members, comments, trailing commas, quoted
         // numbers and integer enum values are all rejected.
-        var options = new JsonSerializerOptions(JsonSerializerDefaults.Web) {
+        return new JsonSerializerOptions(JsonSerializerDefaults.Web) {
             AllowTrailingCommas = false,
             DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
             MaxDepth = GatewayRuntimeMaxJsonDepth,
@@ -102,7 +98,6 @@ public static class GatewayRuntimeContractJson {
                 new JsonStringEnumConverter(JsonNamingPolicy.CamelCase, allowIntegerValues: false)
             }
         };
-        return options;
     }
 
     private static void CheckBounded(int length, int maximum) {

@@ -37,7 +37,7 @@ public static partial class GatewayRuntimeContractValidator
     public static void ValidateRuntimeStatus(GatewayRuntimeStatus value)
     {
         Require(value.SchemaVersion == 1, "Runtime status schema must be 1.");
-        Require(value.RuntimeHostApi == 1, "Runtime host API must be 1.");
+        Require(value.RuntimeHostApi == GatewayRuntimeContractVersions.RuntimeHostApi, "Runtime host API must be 1.");
         if (value.Current is not null)
         {
             ValidateReleaseIdentity(value.Current);

@@ -126,7 +126,7 @@ public static partial class GatewayRuntimeContractValidator
     /// </summary>
     public static void ValidateReleaseManifest(GatewayRuntimeReleaseManifest value)
     {
-        Require(value.SchemaVersion == 2,
+        Require(value.SchemaVersion == GatewayRuntimeContractVersions.ReleaseManifest,
             "Release manifest schema must be 2.");
         Require(string.Equals(
                 value.App,
@@ -160,7 +160,7 @@ public static partial class GatewayRuntimeContractValidator
 
     public static void ValidateCandidateEvidence(GatewayRuntimeCandidateEvidence value)
     {
-        Require(value.SchemaVersion == 1, "Candidate evidence schema must be 1.");
+        Require(value.SchemaVersion == GatewayRuntimeContractVersions.CandidateEvidence, "Candidate evidence schema must be 1.");
         Require(value.PlanId, nameof(value.PlanId));
         Require(value.TransactionId, nameof(value.TransactionId));
         RequireSha256(value.SourceManifestSha256, nameof(value.SourceManifestSha256));
@@ -190,7 +190,7 @@ public static partial class GatewayRuntimeContractValidator
     public static void ValidateActivationJournal(GatewayRuntimeActivationJournal value)
     {
         Require(value.SchemaVersion == 1, "Activation journal schema must be 1.");
-        Require(value.RuntimeHostApi == 1, "Runtime host API must be 1.");
+        Require(value.RuntimeHostApi == GatewayRuntimeContractVersions.RuntimeHostApi, "Runtime host API must be 1.");
         Require(value.TransactionId, nameof(value.TransactionId));
         Require(value.PlanId, nameof(value.PlanId));
         // The uint cast turns a negative attempt into a huge value, so one comparison rejects both
@@ -290,7 +290,7 @@ public static partial class GatewayRuntimeContractValidator
 
     public static void ValidateActivationResult(GatewayRuntimeActivationResult value)
     {
-        Require(value.SchemaVersion == 1, "Activation result schema must be 1.");
+        Require(value.SchemaVersion == GatewayRuntimeContractVersions.ActivationResult, "Activation result schema must be 1.");
         Require(value.PlanId, nameof(value.PlanId));
         Require(value.TransactionId, nameof(value.TransactionId));
         ValidateReleaseIdentity(value.Candidate);
@@ -315,7 +315,7 @@ public static partial class GatewayRuntimeContractValidator
 
     public static void ValidateIpcEnvelope(GatewayRuntimeIpcEnvelope value)
     {
-        Require(value.ProtocolVersion == 1,
+        Require(value.ProtocolVersion == GatewayRuntimeContractVersions.IpcProtocol,
             "Runtime IPC protocol version is not supported.");
         Require(value.RequestId, nameof(value.RequestId));
         Require(value.SentAtUtc, nameof(value.SentAtUtc));
@@ -325,7 +325,7 @@ public static partial class GatewayRuntimeContractValidator
 
     public static void ValidateIpcResponse(GatewayRuntimeIpcResponse value)
     {
-        Require(value.ProtocolVersion == 1,
+        Require(value.ProtocolVersion == GatewayRuntimeContractVersions.IpcProtocol,
             "Runtime IPC protocol version is not supported.");
         Require(value.RequestId, nameof(value.RequestId));
         Require(value.RespondedAtUtc, nameof(value.RespondedAtUtc));
