@@ -13,7 +13,7 @@ public sealed class SessionPresentationEnvelope
     /// Defaults to 1 for an envelope built in code. A payload that omits the key may not get this
     /// value, so readers should not rely on it for deserialised data.
     /// </summary>
-    [Key(0)] public int SchemaVersion { get; set; } = 1;
+    [Key(0)] public int SchemaVersion { get; set; } = SessionPresentationContracts.SchemaVersion;
     [Key(1)] public int ClubId { get; set; }
     [Key(2)] public int WorkstationId { get; set; }
     [Key(3)] public string DeviceId { get; set; } = string.Empty;
@@ -57,7 +57,7 @@ public sealed class SessionPresentationSnapshotResponse
 /// </summary>
 public sealed class SessionPresentationBatchReconcileRequest
 {
-    public int ContractVersion { get; set; } = 1;
+    public int ContractVersion { get; set; } = SessionPresentationBatchReconcileContract.ContractVersion;
     public List<SessionPresentationBatchReconcileItem> Items { get; set; } = new();
 }
 
@@ -72,7 +72,7 @@ public sealed class SessionPresentationBatchReconcileItem
 
 public sealed class SessionPresentationBatchReconcileResponse
 {
-    public int ContractVersion { get; set; } = 1;
+    public int ContractVersion { get; set; } = SessionPresentationBatchReconcileContract.ContractVersion;
     public DateTime ServerNowUtc { get; set; }
     public List<SessionPresentationEnvelope> ChangedEnvelopes { get; set; } = new();
     public int UnchangedCount { get; set; }

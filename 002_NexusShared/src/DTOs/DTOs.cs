@@ -26,7 +26,7 @@ namespace Nexus.Shared.DTOs
         {
             // Only reason 3 maps to Logout, and every other value, including unknown ones, maps to
             // TariffStop.
-            return stopReason == 3 ? Logout : TariffStop;
+            return stopReason == GatewaySessionStopReasonCodes.UserLogout ? Logout : TariffStop;
         }
 
         /// <summary>
@@ -43,8 +43,8 @@ namespace Nexus.Shared.DTOs
             // reason never matches a named intent.
             return stopIntent.Trim().ToLowerInvariant() switch
             {
-                TariffStop => stopReason == 0,
-                Logout => stopReason == 3,
+                TariffStop => stopReason == GatewaySessionStopReasonCodes.TariffStopped,
+                Logout => stopReason == GatewaySessionStopReasonCodes.UserLogout,
                 _ => false
             };
         }

@@ -8,7 +8,7 @@ public sealed class AuthorityDeliveryEnvelopeV1
     [Key(0)]
     public string Contract { get; set; } = "brisanex.edge.delivery";
     [Key(1)]
-    public int SchemaVersion { get; set; } = 1;
+    public int SchemaVersion { get; set; } = AuthorityDeliveryContractV1.SchemaVersion;
     [Key(2)]
     public Guid DeliveryId { get; set; }
     [Key(3)]
@@ -27,7 +27,7 @@ public sealed class AuthorityDeliveryAckV1
     [Key(0)]
     public string Contract { get; set; } = "brisanex.edge.delivery-ack";
     [Key(1)]
-    public int SchemaVersion { get; set; } = 1;
+    public int SchemaVersion { get; set; } = AuthorityDeliveryContractV1.SchemaVersion;
     [Key(2)]
     public Guid DeliveryId { get; set; }
     [Key(3)]
@@ -67,7 +67,7 @@ public static class AuthorityDeliveryAckV1Validator
         // A null acknowledgement yields only "ack_required", because no other rule can be checked.
         if (acknowledgement is null) return ["ack_required"];
         if (acknowledgement.Contract != "brisanex.edge.delivery-ack"
-            || acknowledgement.SchemaVersion != 1) errors.Add("contract_invalid");
+            || acknowledgement.SchemaVersion != AuthorityDeliveryContractV1.SchemaVersion) errors.Add("contract_invalid");
         if (acknowledgement.DeliveryId == Guid.Empty
             || acknowledgement.DecisionId == Guid.Empty
             || acknowledgement.AuthorityEpoch == Guid.Empty

@@ -41,7 +41,7 @@ public static class AuthorityV2Capabilities
 public sealed class CanonicalAuthorityDecisionV1
 {
     [MessagePack.Key(0)] public string Contract { get; set; } = "brisanex.authority.decision";
-    [MessagePack.Key(1)] public int SchemaVersion { get; set; } = 1;
+    [MessagePack.Key(1)] public int SchemaVersion { get; set; } = CanonicalAuthorityDecisionContractV1.SchemaVersion;
     [MessagePack.Key(2)] public int ClubId { get; set; }
     [MessagePack.Key(3)] public AuthorityResourceIdentityV1 Resource { get; set; } = new();
     [MessagePack.Key(4)] public AuthorityRevisionIdentityV1 Authority { get; set; } = new();
@@ -291,7 +291,7 @@ public static class CanonicalAuthorityDecisionV1Validator
         }
         if (!string.Equals(decision.Contract, "brisanex.authority.decision", StringComparison.Ordinal))
             errors.Add("contract_invalid");
-        if (decision.SchemaVersion != 1)
+        if (decision.SchemaVersion != CanonicalAuthorityDecisionContractV1.SchemaVersion)
             errors.Add("schema_version_invalid");
         if (decision.ClubId <= 0)
             errors.Add("club_id_invalid");

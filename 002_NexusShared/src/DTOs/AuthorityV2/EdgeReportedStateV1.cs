@@ -10,7 +10,7 @@ namespace Nexus.Shared.DTOs.AuthorityV2;
 public sealed class EdgeReportedStateV1
 {
     [Key(0)] public string Contract { get; set; } = "brisanex.edge.reported-state";
-    [Key(1)] public int SchemaVersion { get; set; } = 1;
+    [Key(1)] public int SchemaVersion { get; set; } = EdgeReportedStateContractV1.SchemaVersion;
     [Key(2)] public string Capability { get; set; } = AuthorityV2Capabilities.ReportedStateV1;
     [Key(3)] public int ClubId { get; set; }
     [Key(4)] public AuthorityResourceIdentityV1 Resource { get; set; } = new();
@@ -67,7 +67,7 @@ public static class EdgeReportedStateV1Validator
         if (report is null)
             return ["reported_state_required"];
         if (report.Contract != "brisanex.edge.reported-state"
-            || report.SchemaVersion != 1
+            || report.SchemaVersion != EdgeReportedStateContractV1.SchemaVersion
             || report.Capability != AuthorityV2Capabilities.ReportedStateV1)
         {
             errors.Add("contract_invalid");

@@ -14,7 +14,7 @@ public sealed class EdgeIntentV1
     /// for freshly built intents.
     /// </summary>
     [Key(0)] public string Contract { get; set; } = "brisanex.edge.intent";
-    [Key(1)] public int SchemaVersion { get; set; } = 1;
+    [Key(1)] public int SchemaVersion { get; set; } = EdgeIntentContractV1.SchemaVersion;
     [Key(2)] public string Capability { get; set; } = "edge_intent_v1";
     [Key(3)] public Guid OperationId { get; set; }
     [Key(4)] public string IdempotencyKey { get; set; } = string.Empty;
@@ -74,7 +74,7 @@ public sealed class CloudCommitResultV1
     /// check.
     /// </summary>
     [Key(0)] public string Contract { get; set; } = "brisanex.cloud.commit-result";
-    [Key(1)] public int SchemaVersion { get; set; } = 1;
+    [Key(1)] public int SchemaVersion { get; set; } = CloudCommitResultContractV1.SchemaVersion;
     [Key(2)] public string Capability { get; set; } = "cloud_commit_result_v1";
     [Key(3)] public Guid OperationId { get; set; }
     [Key(4)] public string Outcome { get; set; } = "Rejected";
@@ -126,7 +126,7 @@ public sealed class AuthorityDeliveryStatusV1
 public sealed class CommandOperationV1
 {
     [Key(0)] public string Contract { get; set; } = "brisanex.command.operation";
-    [Key(1)] public int SchemaVersion { get; set; } = 1;
+    [Key(1)] public int SchemaVersion { get; set; } = CommandOperationContractV1.SchemaVersion;
     [Key(2)] public string Capability { get; set; } = "command_operation_v1";
     [Key(3)] public Guid CommandId { get; set; }
     [Key(4)] public string IdempotencyKey { get; set; } = string.Empty;
@@ -219,7 +219,7 @@ public static class CloudCommitResultV1Validator
             return new[] { "result_required" };
         }
 
-        if (result.Contract != "brisanex.cloud.commit-result" || result.SchemaVersion != 1
+        if (result.Contract != "brisanex.cloud.commit-result" || result.SchemaVersion != CloudCommitResultContractV1.SchemaVersion
             || result.Capability != "cloud_commit_result_v1")
         {
             violations.Add("contract_invalid");
@@ -292,7 +292,7 @@ public static class EdgeIntentV1Validator
         {
             violations.Add("contract_invalid");
         }
-        if (intent.SchemaVersion != 1 || intent.Capability != "edge_intent_v1")
+        if (intent.SchemaVersion != EdgeIntentContractV1.SchemaVersion || intent.Capability != "edge_intent_v1")
         {
             violations.Add("version_invalid");
         }

@@ -88,7 +88,7 @@ public static class CloudEdgeBusinessCommitEnvelopeV1Validator
         // did not happen is never valid here.
         return result is not null
             && result.Contract == "brisanex.cloud.business_commit_result"
-            && result.SchemaVersion == 1
+            && result.SchemaVersion == CloudEdgeBusinessCommitContractV1.SchemaVersion
             && result.Capability == "commerce_loyalty_commit_result_v1"
             && result.OperationId != Guid.Empty
             && CloudEdgeBusinessIntentV1Validator.IsSha256(result.RequestHash)

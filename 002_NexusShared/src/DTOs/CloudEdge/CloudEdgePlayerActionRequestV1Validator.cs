@@ -11,7 +11,7 @@ public static class CloudEdgePlayerActionRequestV1Validator
         if (request is null) return ["request_required"];
         var errors = new List<string>();
         if (request.Contract != "brisanex.player-action"
-            || request.SchemaVersion != 1
+            || request.SchemaVersion != CloudEdgePlayerActionContractV1.SchemaVersion
             || request.Capability != "player_action_v1")
             errors.Add("version_invalid");
         // Hashes must be lowercase hex; uppercase digits fail IsSha256 even when the value is

@@ -278,7 +278,7 @@ public static class CloudEdgePlayerExperienceContractV1
 
 public sealed class CloudEdgePlayerExperienceQueryV1
 {
-    public int PageSize { get; set; } = 20;
+    public int PageSize { get; set; } = CloudEdgePlayerExperienceContractV1.DefaultPageSize;
     public string? Cursor { get; set; }
     public int? ZoneId { get; set; }
     public string View { get; set; } = "available";
@@ -329,7 +329,7 @@ public static class CloudEdgePlayerExperienceEnvelopeV1Validator
             && envelope.Payload.ValueKind == JsonValueKind.Object
             && IsSha256(envelope.RequestKey)
             && IsSha256(envelope.Version)
-            && (envelope.NextCursor is null || envelope.NextCursor.Length <= 128);
+            && (envelope.NextCursor is null || envelope.NextCursor.Length <= CloudEdgePlayerExperienceContractV1.MaximumCursorLength);
     }
 
     /// <summary>
