@@ -1,7 +1,7 @@
 namespace Nexus.Shared.DTOs;
 
 /// <summary>
-/// TD-1466 (Cel-76): integracja Telegram — „GET" zawsze maskuje token do <see cref="TokenIsSet"/> (bool).
+/// Integracja Telegram — „GET" zawsze maskuje token do <see cref="TokenIsSet"/> (bool).
 /// Surowy <c>BotToken</c> nie istnieje w żadnym modelu zwracanym z kontrolera.
 /// </summary>
 public sealed record TelegramIntegrationDto(
@@ -15,7 +15,7 @@ public sealed record TelegramIntegrationDto(
     IReadOnlyList<TelegramNotificationGroupDto> EventCatalog);
 
 /// <summary>
-/// TD-1466 (Cel-76): szczegółowa konfiguracja trójstronicowego modułu Telegram.
+/// Szczegółowa konfiguracja trójstronicowego modułu Telegram.
 /// <c>BotToken</c> jest opcjonalny (null / blank = zachowaj obecny zaszyfrowany token), żeby operatorzy
 /// tylko przełączający <c>Enabled</c> lub zmieniający <c>ChatId</c> nie musieli ponownie wklejać tokena.
 /// </summary>
