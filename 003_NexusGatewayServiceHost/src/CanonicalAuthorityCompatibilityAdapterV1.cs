@@ -32,7 +32,7 @@ internal static class CanonicalAuthorityCompatibilityAdapterV1
         // Checks do not stop at the first failure, so one rejection can report every reason;
         // duplicates are removed before throwing.
         if (delivery.Contract != "brisanex.edge.delivery"
-            || delivery.SchemaVersion != 1
+            || delivery.SchemaVersion != AuthorityDeliveryContractV1.SchemaVersion
             || delivery.RequiredCapability != "authority_decision_v1")
         {
             errors.Add("delivery_contract_invalid");

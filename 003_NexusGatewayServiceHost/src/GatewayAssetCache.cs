@@ -112,8 +112,8 @@ public sealed class GatewayAssetCache
             normalized = Sha256Prefix + normalized;
         }
 
-        // 71 = 7 prefix characters + 64 lowercase hex digits of a SHA-256 digest.
-        return normalized.Length == 71 && normalized[7..].All(character => character is >= '0' and <= '9' or >= 'a' and <= 'f')
+        // The prefix, then the 64 lowercase hex digits of a SHA-256 digest.
+        return normalized.Length == Sha256Prefix.Length + 64 && normalized[Sha256Prefix.Length..].All(character => character is >= '0' and <= '9' or >= 'a' and <= 'f')
             ? normalized
             : null;
     }

@@ -198,7 +198,7 @@ public sealed partial class GatewayConfigStore : IShellAuthPersistence
     /// </summary>
     private void HandleDatabaseException(Exception exception)
     {
-        if (exception is SqliteException { SqliteErrorCode: 11 or 26 })
+        if (exception is SqliteException { SqliteErrorCode: SQLitePCL.raw.SQLITE_CORRUPT or SQLitePCL.raw.SQLITE_NOTADB })
         {
             _dbFatalReason ??= "gateway_database_unusable: " + exception.Message;
             Volatile.Write(ref _dbFatal, 1);

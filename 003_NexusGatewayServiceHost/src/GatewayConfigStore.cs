@@ -127,7 +127,7 @@ public async Task<GatewaySessionPresentationApplyResult> TryApplySessionPresenta
             // Events are ordered by their own timestamp; an event equal to or older than the last
             // applied one is rejected, so replays and out-of-order deliveries never overwrite
             // newer data.
-            if (eventAtUtc is { } observedAt && current.LastEventAtUtc is { } hasObserved && observedAt <= hasObserved)
+            if (eventAtUtc is { } observedAt && current.LastEventAtUtc is { } lastObservedAt && observedAt <= lastObservedAt)
                 return false;
             var received = DateTime.UtcNow.ToString("O");
             await using var command = connection.CreateCommand();

@@ -31,7 +31,7 @@ public sealed partial class GatewayPlayerActionsController : ControllerBase
     }
 
     [HttpPost]
-    [RequestSizeLimit(16384)]
+    [RequestSizeLimit(CloudEdgePlayerActionContractV1.MaximumRequestBytes)]
     [ProducesResponseType(typeof(CloudEdgePlayerActionResultV1), StatusCodes.Status200OK)]
     [ProducesResponseType(StatusCodes.Status400BadRequest)]
     [ProducesResponseType(StatusCodes.Status409Conflict)]

@@ -103,7 +103,7 @@ internal sealed class GatewayRuntimeHostClient : IGatewayRuntimeHostClient
         var requestId = Guid.NewGuid();
         var envelope = new GatewayRuntimeIpcEnvelope
         {
-            ProtocolVersion = 1,
+            ProtocolVersion = GatewayRuntimeContractVersions.IpcProtocol,
             RequestId = requestId,
             Command = command,
             SentAtUtc = DateTimeOffset.UtcNow,
@@ -164,7 +164,7 @@ internal sealed class GatewayRuntimeHostClient : IGatewayRuntimeHostClient
                 return GatewayRuntimeContractJson.Deserialize<TResponse>(
                     System.Text.Encoding.UTF8.GetBytes(
                         response.Payload.GetRawText()),
-                    262144);
+                    GatewayRuntimeContractVersions.MaxIpcEnvelopeBytes);
             }
         }
         catch (GatewayRuntimeHostClientException)
@@ -200,7 +200,7 @@ internal sealed class GatewayRuntimeHostClient : IGatewayRuntimeHostClient
         // Empty or oversized payloads are refused before any byte is written, so the peer never
         // sees a partial frame.
         if (payload.Length <= 0 ||
-            payload.Length > 262144)
+            payload.Length > GatewayRuntimeContractVersions.MaxIpcEnvelopeBytes)
         {
             throw new GatewayRuntimeHostClientException(
                 "IPC_FRAME_SIZE_INVALID");
@@ -225,7 +225,7 @@ internal sealed class GatewayRuntimeHostClient : IGatewayRuntimeHostClient
         // The length is checked before allocating, so a corrupt header cannot force a buffer
         // larger than 262144 bytes.
         if (length == 0 ||
-            length > 262144)
+            length > GatewayRuntimeContractVersions.MaxIpcEnvelopeBytes)
         {
             throw new GatewayRuntimeHostClientException(
                 "IPC_FRAME_SIZE_INVALID");

@@ -2,6 +2,7 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Options;
+using Nexus.Gateway.Core.RuntimeHost;
 
 namespace Nexus.Gateway.ServiceHost;
 
@@ -25,7 +26,7 @@ internal sealed class GatewayRuntimeUpdateCloudClient : IGatewayRuntimeUpdateClo
     public int ClubId => _options.ClubId;
 
     public Task<GatewayUpdatePlanDto?> GetPlanAsync(CancellationToken cancellationToken) =>
-        _apiClient.GetUpdatePlanAsync(GatewayUpdateApp.Gateway, _options.AccessToken, cancellationToken, 1);
+        _apiClient.GetUpdatePlanAsync(GatewayUpdateApp.Gateway, _options.AccessToken, cancellationToken, GatewayRuntimeContractVersions.RuntimeHostApi);
 
     public Task<GatewayUpdateReleaseDto?> GetReleaseAsync(string version, CancellationToken cancellationToken) =>
         _apiClient.GetUpdateReleaseAsync(GatewayUpdateApp.Gateway, version, _options.AccessToken, cancellationToken);

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using Nexus.Gateway.Core.RuntimeHost;
 
 namespace Nexus.Gateway.ServiceHost;
 
@@ -121,7 +122,7 @@ internal sealed class GatewayRuntimeUpdateStore
         EnsureCanonicalDownloadPath(path);
         // Manifests may be up to 4 MiB (4 * 1024 * 1024 = 4,194,304 bytes). That is far larger
         // than the 64 KiB allowed for worker state.
-        if (manifestBytes.Length <= 0 || manifestBytes.Length > 4 * 1024 * 1024)
+        if (manifestBytes.Length <= 0 || manifestBytes.Length > GatewayRuntimeContractVersions.MaxContractBytes)
         {
             throw new InvalidDataException("Runtime manifest size is invalid.");
         }

@@ -1,5 +1,4 @@
 using Microsoft.Extensions.DependencyInjection;
-using Nexus.Gateway;
 
 namespace Nexus.Gateway.ServiceHost;
 

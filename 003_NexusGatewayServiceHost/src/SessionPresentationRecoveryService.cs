@@ -1,4 +1,3 @@
-using Nexus.Gateway;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Nexus.Shared.DTOs;
@@ -102,7 +101,7 @@ public sealed class SessionPresentationRecoveryService
         var synced = 0;
         // Requests go out in chunks of at most 250 targets; 600 targets make chunks of 250, 250
         // and 100.
-        foreach (var chunk in targets.Chunk(250))
+        foreach (var chunk in targets.Chunk(SessionPresentationBatchReconcileContract.MaxItemsPerRequest))
         {
             var request = new SessionPresentationBatchReconcileRequest
             {

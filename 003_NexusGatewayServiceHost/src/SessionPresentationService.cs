@@ -172,7 +172,7 @@ public sealed class SessionPresentationService
             {
                 // Only schema version 1 is accepted, and every id, epoch and version must be
                 // positive.
-                SchemaVersion: 1,
+                SchemaVersion: SessionPresentationContracts.SchemaVersion,
                 ClubId: > 0,
                 WorkstationId: > 0,
                 SessionId: > 0,

@@ -259,11 +259,10 @@ public sealed class ShellSharedPayloadManager
     public bool TryReadPointer(
         string payloadRoot, out ShellPayloadPointer? pointer)
     {
-        var ok = ShellSharedPayloadLayout.TryReadPointer(
+        return ShellSharedPayloadLayout.TryReadPointer(
             payloadRoot,
             out pointer,
             out _);
-        return ok;
     }
 
     public bool HasInstalledVersion(string payloadRoot, string version)
@@ -325,7 +324,7 @@ public sealed class ShellSharedPayloadManager
         {
             var primaryOk = ShellSharedPayloadLayout.TryReadPointer(payloadRoot!, out var primaryPointer, out var primaryFailure);
             var backupOk = ShellSharedPayloadLayout.TryReadBackupPointer(payloadRoot!, out var backupPointer, out var backupFailure);
-            var default_ = primaryOk ? primaryPointer : (backupOk ? backupPointer : null);
+            var effectivePointer = primaryOk ? primaryPointer : (backupOk ? backupPointer : null);
             // The routing state is derived from the readable files. HEALTHY means the primary was
             // read, REPAIR_REQUIRED means only the backup was read, and BROKEN means neither could
             // be read. An unresolved root reports UNREGISTERED, and an exception reports ERROR.
@@ -333,14 +332,14 @@ public sealed class ShellSharedPayloadManager
             snapshot.FailureReason = primaryOk
                 ? null
                 : BuildPointerFailure(primaryFailure, backupFailure);
-            snapshot.CurrentGeneration = default_?.Generation;
-            snapshot.CurrentMutationSource = default_?.MutationSource;
-            snapshot.CurrentOperationId = default_?.OperationId;
-            snapshot.CurrentUpdatedAtUtc = default_?.UpdatedAtUtc;
-            snapshot.CurrentReleaseId = default_?.ReleaseId;
-            snapshot.CurrentVersion = default_?.Version;
-            snapshot.PreviousReleaseId = default_?.PreviousReleaseId;
-            snapshot.PreviousVersion = default_?.PreviousVersion;
+            snapshot.CurrentGeneration = effectivePointer?.Generation;
+            snapshot.CurrentMutationSource = effectivePointer?.MutationSource;
+            snapshot.CurrentOperationId = effectivePointer?.OperationId;
+            snapshot.CurrentUpdatedAtUtc = effectivePointer?.UpdatedAtUtc;
+            snapshot.CurrentReleaseId = effectivePointer?.ReleaseId;
+            snapshot.CurrentVersion = effectivePointer?.Version;
+            snapshot.PreviousReleaseId = effectivePointer?.PreviousReleaseId;
+            snapshot.PreviousVersion = effectivePointer?.PreviousVersion;
             // The backup generation is reported even when the primary is healthy, so drift between
             // the two files is visible.
             snapshot.BackupGeneration = backupPointer?.Generation;
@@ -922,7 +921,7 @@ public sealed class ShellSharedPayloadManager
                 current.Path,
                 ShellSharedPayloadLayout.GetAppDirectoryName(version),
                 StringComparison.OrdinalIgnoreCase)
-            && current.RequiredRuntimeHostApi is >= 1 and <= 3)
+            && current.RequiredRuntimeHostApi is >= 1 and <= ShellSharedPayloadLayout.CurrentRuntimeHostApiVersion)
         {
             RepairSelectedReadyReleaseManagedWebView2Acl(
                 payloadRoot,
@@ -1085,7 +1084,7 @@ public sealed class ShellSharedPayloadManager
                             && string.IsNullOrWhiteSpace(current.ReleaseId)
                             && string.IsNullOrWhiteSpace(current.Version)
                             && string.IsNullOrWhiteSpace(current.Path)
-                        : current.RequiredRuntimeHostApi is >= 1 and <= 3
+                        : current.RequiredRuntimeHostApi is >= 1 and <= ShellSharedPayloadLayout.CurrentRuntimeHostApiVersion
                             && string.Equals(
                                 current.ReleaseId,
                                 releaseId,
@@ -1789,28 +1788,28 @@ public sealed class ShellSharedPayloadManager
                 "Package install manifest has no RuntimeHost API requirement.");
         // RuntimeHost API levels 1 to 3 are accepted. The readiness and access-client levels
         // default to 0 when absent and accept 0 or 1.
-        if (requiredRuntimeHostApi is < 1 or > 3)
+        if (requiredRuntimeHostApi is < 1 or > ShellSharedPayloadLayout.CurrentRuntimeHostApiVersion)
         {
             throw new InvalidOperationException(
                 $"RuntimeHost API is incompatible: required {requiredRuntimeHostApi}, " +
-                $"supported {3}.");
+                $"supported {ShellSharedPayloadLayout.CurrentRuntimeHostApiVersion}.");
         }
 
         // A missing compatibility value counts as level 0.
         var guardianReadinessApi = manifest.Compatibility?.GuardianReadinessApi ?? 0;
-        if (guardianReadinessApi is < 0 or > 1)
+        if (guardianReadinessApi is < 0 or > ShellSharedPayloadLayout.CurrentGuardianReadinessApiVersion)
         {
             throw new InvalidOperationException(
                 $"Guardian readiness API is incompatible: required {guardianReadinessApi}, " +
-                $"supported {1}.");
+                $"supported {ShellSharedPayloadLayout.CurrentGuardianReadinessApiVersion}.");
         }
 
         var accessClientApi = manifest.Compatibility?.AccessClientApi ?? 0;
-        if (accessClientApi is < 0 or > 1)
+        if (accessClientApi is < 0 or > ShellSharedPayloadLayout.CurrentAccessClientApiVersion)
         {
             throw new InvalidOperationException(
                 $"Access client API is incompatible: required {accessClientApi}, " +
-                $"supported {1}.");
+                $"supported {ShellSharedPayloadLayout.CurrentAccessClientApiVersion}.");
         }
 
         // The release ID is trimmed before use. The manifest hash identifies this exact manifest
