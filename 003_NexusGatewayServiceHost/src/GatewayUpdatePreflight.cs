@@ -1,51 +1,53 @@
-using System.Security.Cryptography;
+using System.Text.Json;
 
 namespace Nexus.Gateway.ServiceHost;
 
-internal sealed record GatewayUpdatePreflightResult
+/// <summary>
+/// The candidate's database preflight of --validate-update: a read-only inspection of
+/// &lt;runtime-data-root&gt;/gateway.db against the expected identity and schema range, reported as
+/// one camelCase JSON line; exit code 0 on success, 10 on any failure code.
+/// </summary>
+internal static class GatewayUpdatePreflight
 {
-    public required bool Success { get; init; }
-    public required string Code { get; init; }
-    public Guid? ReleaseId { get; init; }
-    public Guid? DatabaseInstanceId { get; init; }
-    public int? DatabaseSchemaVersion { get; init; }
-
-    /// <summary>
-    /// Failure sets only Code, so ReleaseId, DatabaseInstanceId and DatabaseSchemaVersion stay null
-    /// unless Success is true.
-    /// </summary>
-    public static GatewayUpdatePreflightResult Failure(string code)
+    private static readonly JsonSerializerOptions WireJsonOptions = new()
     {
-        return new GatewayUpdatePreflightResult { Success = false, Code = code };
+        PropertyNamingPolicy = JsonNamingPolicy.CamelCase
+    };
+
+    public static async Task<int> RunAsync(
+        GatewayRuntimeLaunchOptions options,
+        TextWriter output,
+        CancellationToken cancellationToken = default)
+    {
+        var result = await ExecuteAsync(options, cancellationToken);
+        await output.WriteLineAsync(JsonSerializer.Serialize(result, WireJsonOptions));
+        return result.Success ? 0 : 10;
+    }
+
+    public static async Task<GatewayUpdatePreflightResult> ExecuteAsync(
+        GatewayRuntimeLaunchOptions options,
+        CancellationToken cancellationToken = default)
+    {
+        // Parsing already required every value for this mode; the inspection rejects an empty id
+        // and an invalid range itself.
+        var inspected = await GatewayRuntimeDatabaseContinuity.InspectReadOnlyAsync(
+            Path.Combine(options.RuntimeDataRoot!, "gateway.db"),
+            options.ExpectedDatabaseInstanceId ?? Guid.Empty,
+            options.ExpectedDatabaseSchemaMin ?? 0,
+            options.ExpectedDatabaseSchemaMax ?? 0,
+            cancellationToken);
+        if (!inspected.IsValid || inspected.Identity is null)
+        {
+            return GatewayUpdatePreflightResult.Failure(inspected.Code);
+        }
+
+        return new GatewayUpdatePreflightResult
+        {
+            Success = true,
+            Code = inspected.Code,
+            ReleaseId = options.ReleaseId,
+            DatabaseInstanceId = inspected.Identity.Value.DatabaseInstanceId,
+            DatabaseSchemaVersion = inspected.Identity.Value.SchemaVersion
+        };
     }
 }
-
-/// <summary>
-/// Attempt defaults to 0 here, while an applied update defaults to 1.
-/// </summary>
-public sealed record GatewayPendingUpdate(
-    Guid PlanId,
-    GatewayUpdateApp App,
-    string TargetVersion,
-    string PackageUrl,
-    string Sha256,
-    long SizeBytes,
-    string StagingPath,
-    DateTime CreatedAtUtc,
-    int? TargetWorkstationId = null,
-    string CorrelationId = "",
-    int Attempt = 0);
-
-/// <summary>
-/// Status defaults to Done, so any failed outcome must pass its status explicitly.
-/// </summary>
-public sealed record GatewayAppliedUpdate(
-    Guid PlanId,
-    GatewayUpdateApp App,
-    string TargetVersion,
-    DateTime AppliedAtUtc,
-    GatewayUpdateExecutionStatus Status = GatewayUpdateExecutionStatus.Done,
-    string? Message = null,
-    int Attempt = 1,
-    string CorrelationId = "",
-    bool RollbackPerformed = false);
